@@ -1,0 +1,171 @@
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Catalog;
+using Nop.Services.Media;
+using Nop.Services.Orders;
+using Nop.Services.Seo;
+using Nop.Services.Tax;
+using Nop.Web.Framework.Mvc.Routing;
+using System.Globalization;
+
+namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers;
+
+public partial class KlaviyoHelper : IKlaviyoHelper
+{
+    #region Method
+
+    public virtual async Task<string> GetCheckoutStartedScriptAsync()
+    {
+        var customer = await u.GetCurrentCustomerAsync();
+        var store = await t.GetCurrentStoreAsync();
+        var cart = await q.GetShoppingCartAsync(
+            customer,
+            ShoppingCartType.ShoppingCart, store.Id);
+        var storeLocation = v.GetStoreLocation();
+
+        var orderTotal = 0m;
+        var items = new List<string>();
+        var itemNames = new List<string>();
+        var itemCategories = new List<string>();
+        var script = "";
+        var imageUrl = string.Empty;
+
+        foreach (var sci in cart)
+        {
+            var product = await ot.GetProductByIdAsync(sci.ProductId);
+            if (product != null && !product.CallForPrice)
+            {
+                var category = (await k.GetCategoryByIdAsync((await k
+                    .GetProductCategoriesByProductIdAsync(product.Id)).FirstOrDefault()?.CategoryId ?? 0))?.Name;
+                var productUrl = GetUrlHelper().RouteUrl(nameof(Product), new { SeName = await o.GetSeNameAsync(product) },
+                        GetHttpProtocol());
+                var picture = (await n.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
+                if (picture != null)
+                    imageUrl = (await n.GetPictureUrlAsync(picture, targetSize: 0, showDefaultPicture: true, storeLocation)).Url;
+                else
+                {
+                    var url = await n.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
+                    imageUrl = url;
+                }
+
+                var shoppingCartUnitPriceWithDiscount = (await oi
+                        .GetProductPriceAsync(product, (await q
+                            .GetUnitPriceAsync(sci, true))
+                            .unitPrice)).price;
+
+                var sliSubTotal = (await q.GetSubTotalAsync(sci, true)).subTotal;
+
+                var subTotal = (await oi
+                    .GetProductPriceAsync(product,
+                        sliSubTotal)).price;
+
+                orderTotal += subTotal;
+
+                items.Add("{\"ProductID\":" + product.Id.ToString()
+                    + ",\"SKU\":"
+                    + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku))
+                    + ",\"ProductName\":"
+                    + g(product.Name)
+                    + ",\"Quantity\":"
+                    + sci.Quantity.ToString()
+                    + ",\"ItemPrice\":"
+                    + shoppingCartUnitPriceWithDiscount.ToString(CultureInfo.InvariantCulture)
+                    + ",\"RowTotal\":"
+                    + subTotal.ToString(CultureInfo.InvariantCulture)
+                    + ",\"ProductURL\":"
+                    + productUrl
+                    + ",\"ImageURL\":"
+                    + imageUrl
+                    + ",\"Categories\":"
+                    + g(category) + "}");
+
+                itemNames.Add("\"" + g(product.Name)
+                    + "\"");
+
+                itemCategories.Add("\"" + g(category) + "\"");
+            }
+        }
+
+        if (!items.Any())
+            return script;
+
+        var updatedAtMax = cart.Max(sci => sci.UpdatedOnUtc);
+        updatedAtMax = DateTime.SpecifyKind(updatedAtMax, DateTimeKind.Utc);
+        var cartId = customer.Id.ToString() + "-" + new DateTimeOffset(updatedAtMax).ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+
+        script = "var _learnq = _learnq || []; _learnq.push(['track', 'Checkout Started', " +
+               "{" +
+               "\"$event_id\": " + cartId + ","
+               + "\"$value\":" + orderTotal.ToString(CultureInfo.InvariantCulture)
+               + ",\"ItemNames\": ["
+               + string.Join(",", itemNames) + "]"
+               + ",\"CheckoutURL\":"
+               + GetUrlHelper().RouteUrl("ShoppingCart", new { }, GetHttpProtocol()) + ",\"Categories\":["
+               + string.Join(",", itemCategories)
+               + "],\"Items\":["
+               + string.Join(",", items)
+               + "]}]);";
+
+        return script;
+    }
+
+    public virtual async Task<string> GetViewedProductScriptAsync(int productId)
+    {
+        var customer = await u.GetCurrentCustomerAsync();
+        var store = await t.GetCurrentStoreAsync();
+
+        var product = await ot.GetProductByIdAsync(productId);
+        if (product is null)
+        {
+            return "";
+        }
+
+        var category = (await k.GetCategoryByIdAsync((await k.GetProductCategoriesByProductIdAsync(product.Id)).FirstOrDefault()?.CategoryId ?? 0))?.Name;
+
+        var productUrl = await s.RouteGenericUrlAsync<Product>(new { SeName = await o.GetSeNameAsync(product) }, GetHttpProtocol());
+
+        var storeLocation = v.GetStoreLocation();
+        var picture = (await n.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
+        var imageUrl = "";
+        if (picture != null)
+            imageUrl = (await n.GetPictureUrlAsync(picture, storeLocation: storeLocation)).Url;
+        else
+            imageUrl = await n
+                .GetDefaultPictureUrlAsync(storeLocation: storeLocation);
+
+        var (_, minPossiblePrice, _, _) = await oj.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, 1);
+
+        if (product.HasTierPrices)
+        {
+            var (_, lowestPrice, _, _) = await oj.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, int.MaxValue);
+
+            minPossiblePrice = Math.Min(minPossiblePrice, lowestPrice);
+        }
+
+        var (discountedPrice, _) = await oi.GetProductPriceAsync(product, minPossiblePrice);
+        var priceBefore = product.Price;
+        discountedPrice = await oj.RoundPriceAsync(discountedPrice);
+
+        var manufacturer = (await l.GetManufacturerByIdAsync((await l.GetProductManufacturersByProductIdAsync(product.Id)).FirstOrDefault()?.ManufacturerId ?? 0))?.Name;
+
+        var script = "var _learnq = _learnq || [];_learnq.push(['track', 'Viewed Product', " +
+            "{" +
+            "\"ProductName\": " + g(product.Name) + ","
+            + "\"ProductID\": " + product.Id.ToString() + ","
+            + "\"SKU\": "
+            + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku)) + ","
+            + "\"Categories\": " + g(category) + ","
+            + "\"ImageURL\": " + imageUrl + ","
+            + "\"URL\": " + productUrl + ","
+            + "\"Brand\": " + g(manufacturer ?? "") + ","
+            + "\"Price\": " + discountedPrice.ToString(CultureInfo.InvariantCulture)
+            + ",\"CompareAtPrice\":" + priceBefore.ToString(CultureInfo.InvariantCulture)
+            + "}]);";
+
+        return script;
+    }
+
+    #endregion
+}
