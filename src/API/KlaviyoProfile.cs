@@ -13,6 +13,20 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.API
         public KlaviyoProfileData Data { get; set; }
     }
 
+    public class KlaviyoProfileData
+    {
+        public KlaviyoProfileData()
+        {
+            Attributes = new KlaviyoProfileAttributes();
+        }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+
+        [JsonProperty("attributes")]
+        public KlaviyoProfileAttributes Attributes { get; set; }
+    }
+
     public class KlaviyoProfileAttributes
     {
         public KlaviyoProfileAttributes()

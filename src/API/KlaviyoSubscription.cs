@@ -14,6 +14,24 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.API
         public KlaviyoSubscriptionData Data { get; set; }
     }
 
+    public class KlaviyoSubscriptionData
+    {
+        public KlaviyoSubscriptionData()
+        {
+            Attributes = new KlaviyoSubscriptionAttributes();
+            Relationships = new KlaviyoSubscriptionRelationships();
+        }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+
+        [JsonProperty("attributes")]
+        public KlaviyoSubscriptionAttributes Attributes { get; set; }
+
+        [JsonProperty("relationships")]
+        public KlaviyoSubscriptionRelationships Relationships { get; set; }
+    }
+
     public class KlaviyoSubscriptionAttributes
     {
         public KlaviyoSubscriptionAttributes()
@@ -37,6 +55,20 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.API
 
         [JsonProperty("data")]
         public IList<KlaviyoSubscriptionProfileData> Data { get; set; }
+    }
+
+    public class KlaviyoSubscriptionProfileData
+    {
+        public KlaviyoSubscriptionProfileData()
+        {
+            Attributes = new KlaviyoSubscriptionProfileAttributes();
+        }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+
+        [JsonProperty("attributes")]
+        public KlaviyoSubscriptionProfileAttributes Attributes { get; set; }
     }
 
     public class KlaviyoSubscriptionProfileAttributes

@@ -65,5 +65,35 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
         /// showDebugInfo
         /// </summary>
         public bool showDebugInfo { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the store uses its own e-mail or SMS activity tracking settings
+        /// </summary>
+        public bool UseStoreEmailOrSmsActivityTrackingSettings { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether newsletter subscriptions use the private API
+        /// </summary>
+        public bool NewsLetterUsePrivateApi { get; set; }
+
+        /// <summary>
+        /// Gets or sets the newsletter list identifier
+        /// </summary>
+        public string NewsListId { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to track analytics
+        /// </summary>
+        public bool TrackAnalytics { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to track identify analytics
+        /// </summary>
+        public bool TrackIdentifyAnalytics { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to track unsubscribes
+        /// </summary>
+        public bool TrackUnsubscribes { get; set; }
     }
 }

@@ -33,9 +33,9 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 return;
 
             //get settings
-            var settings = await GetKlaviyoConnectorSettingsAsync(order.StoreId);
+            var settings = await GetConfigurationAsync(order.StoreId);
 
-            if (!EnableConnector(settings))
+            if (!IsPluginConfigurationValid(settings))
                 return;
 
             //if not to send event when order is placed and order was not paid with payment gateway 
@@ -43,11 +43,11 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             if ((order.PaymentStatus != Nop.Core.Domain.Payments.PaymentStatus.Paid) && !settings.SendPlacedOrderWhenOrderPlaced)
                 return;
 
-            if (EnableDebugLogging)
-                await LogInformationAsync($"Klaviyo Connector - OrderPlacedLogic() called for order ID: {order.Id}");
+            if (showDebugInfo)
+                await LogMessageAsync($"Klaviyo Connector - OrderPlacedLogic() called for order ID: {order.Id}");
 
             //klaviyo recommends sending the KPI event "Placed Order" server-side for the most accurate reporting
-            var (placedOrder, orderedProductList) = await PlacedOrderAndOrderedProductsAsync(order, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi, settings);
+            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
             if (placedOrder != null)
             {
                 var str = new StringBuilder();
@@ -58,11 +58,11 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     NullValueHandling = NullValueHandling.Ignore
                 });
 
-                var postOrderPlacedString = await _httpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, placedOrderSerialized);
-                if (EnableDebugLogging)
+                var postOrderPlacedString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, placedOrderSerialized);
+                if (showDebugInfo)
                     str.AppendLine($"Place Order -> Duration: " + postOrderPlacedString);
 
-                if (EnableDebugLogging)
+                if (showDebugInfo)
                     str.AppendLine("Ordered Product(s) =================================");
 
                 // send Ordered Products - create an ordered product event for every product contained in the order
@@ -73,36 +73,36 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                         NullValueHandling = NullValueHandling.Ignore
                     });
 
-                    var postEventString = await _httpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
-                    if (EnableDebugLogging)
+                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
+                    if (showDebugInfo)
                         str.AppendLine($"{currentItem.Data.Attributes.Properties.ProductName}: Duration: " + postEventString);
                 }
 
-                if (EnableDebugLogging)
-                    await LogInformationAsync($"{str}");
+                if (showDebugInfo)
+                    await LogMessageAsync($"{str}");
             }
         }
 
-        public async Task OrderPaidLogic(Order order, bool orderPaid)
+        public async Task ProcessPlacedOrderAsync(Order order, bool orderPaid)
         {
             if (order == null)
                 return;
 
             //get settings
-            var settings = await GetKlaviyoConnectorSettingsAsync(order.StoreId);
+            var settings = await GetConfigurationAsync(order.StoreId);
 
-            if (!EnableConnector(settings))
+            if (!IsPluginConfigurationValid(settings))
                 return;
 
             //only a valid use case, if the setting "SendPlacedOrderWhenOrderPlaced" is diffrent to the OrderPaid value
             if (settings.SendPlacedOrderWhenOrderPlaced == orderPaid)
                 return;
 
-            if (EnableDebugLogging)
-                await LogInformationAsync($"Klaviyo Connector - OrderPaidLogic() called for order ID: {order.Id}, OrderPaid = {orderPaid}");
+            if (showDebugInfo)
+                await LogMessageAsync($"Klaviyo Connector - OrderPaidLogic() called for order ID: {order.Id}, OrderPaid = {orderPaid}");
 
             //klaviyo recommends sending the KPI event "Placed Order" server-side for the most accurate reporting
-            var (placedOrder, orderedProductList) = await PlacedOrderAndOrderedProductsAsync(order, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi, settings);
+            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
             if (placedOrder != null)
             {
                 var str = new StringBuilder();
@@ -113,11 +113,11 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     NullValueHandling = NullValueHandling.Ignore
                 });
 
-                var postOrderPlacedString = await _httpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, placedOrderSerialized);
-                if (EnableDebugLogging)
+                var postOrderPlacedString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, placedOrderSerialized);
+                if (showDebugInfo)
                     str.AppendLine($"Place Order -> Duration: " + postOrderPlacedString);
 
-                if (EnableDebugLogging)
+                if (showDebugInfo)
                     str.AppendLine("Ordered Product(s) =================================");
 
                 // send Ordered Products - create an ordered product event for every product contained in the order
@@ -128,13 +128,42 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                         NullValueHandling = NullValueHandling.Ignore
                     });
 
-                    var postEventString = await _httpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
-                    if (EnableDebugLogging)
+                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
+                    if (showDebugInfo)
                         str.AppendLine($"{currentItem.Data.Attributes.Properties.ProductName}: Duration: " + postEventString);
                 }
 
-                if (EnableDebugLogging)
-                    await LogInformationAsync($"{str}");
+                if (showDebugInfo)
+                    await LogMessageAsync($"{str}");
+            }
+        }
+
+        public async Task ProcessCanceledOrderAsync(Order order)
+        {
+            if (order == null)
+                return;
+
+            //get settings
+            var settings = await GetConfigurationAsync(order.StoreId);
+
+            if (!IsPluginConfigurationValid(settings))
+                return;
+
+            if (showDebugInfo)
+                await LogMessageAsync($"Klaviyo Connector - ProcessCanceledOrderAsync() called for order ID: {order.Id}");
+
+            var (canceledOrder, _) = await GetKlaviyoOrdersAsync(order, settings, "Cancelled Order", KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
+            if (canceledOrder != null)
+            {
+                // send "Cancelled Order"
+                var canceledOrderSerialized = JsonConvert.SerializeObject(canceledOrder, Formatting.Indented, new JsonSerializerSettings
+                {
+                    NullValueHandling = NullValueHandling.Ignore
+                });
+
+                var postCanceledOrderString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, canceledOrderSerialized);
+                if (showDebugInfo)
+                    await LogMessageAsync($"Cancelled Order -> Duration: " + postCanceledOrderString);
             }
         }
     }

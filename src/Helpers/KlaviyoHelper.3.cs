@@ -9,20 +9,20 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers;
 
 public partial class KlaviyoHelper : IKlaviyoHelper
 {
-    public async Task SubscribeToListAsync(NewsLetterSubscription subscription)
+    public async Task ProcessSubscriptionAsync(NewsLetterSubscription subscription)
     {
         if (subscription == null || string.IsNullOrWhiteSpace(subscription.Email))
         {
             return;
         }
 
-        if (ab)
+        if (showDebugInfo)
         {
-            await a(global::a.aes("", 61032) + subscription.Email);
+            await LogMessageAsync(global::a.aes("", 61032) + subscription.Email);
         }
 
-        var result = await b(subscription.StoreId);
-        if (!e(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 59469))
+        var result = await GetConfigurationAsync(subscription.StoreId);
+        if (!IsPluginConfigurationValid(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 59469))
         {
             return;
         }
@@ -78,30 +78,30 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             NullValueHandling = NullValueHandling.Ignore
         });
 
-        var response = await y.PostAsync(global::a.aes("", 59197), result, json);
-        if (!ab)
+        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 59197), result, json);
+        if (!showDebugInfo)
         {
             return;
         }
 
         log.AppendLine($"{(global::a.aes("", 62450))}{response}");
-        await a(log.ToString());
+        await LogMessageAsync(log.ToString());
     }
 
-    public async Task UnsubscribeFromListAsync(NewsLetterSubscription subscription)
+    public async Task ProcessUnSubscriptionAsync(NewsLetterSubscription subscription)
     {
         if (subscription == null || string.IsNullOrWhiteSpace(subscription.Email))
         {
             return;
         }
 
-        if (ab)
+        if (showDebugInfo)
         {
-            await a(global::a.aes("", 61384) + subscription.Email);
+            await LogMessageAsync(global::a.aes("", 61384) + subscription.Email);
         }
 
-        var result = await b(subscription.StoreId);
-        if (!e(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 63701))
+        var result = await GetConfigurationAsync(subscription.StoreId);
+        if (!IsPluginConfigurationValid(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 63701))
         {
             return;
         }
@@ -157,13 +157,13 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             NullValueHandling = NullValueHandling.Ignore
         });
 
-        var response = await y.PostAsync(global::a.aes("", 60500), result, json);
-        if (!ab)
+        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 60500), result, json);
+        if (!showDebugInfo)
         {
             return;
         }
 
         log.AppendLine($"{(global::a.aes("", 58118))}{response}");
-        await a(log.ToString());
+        await LogMessageAsync(log.ToString());
     }
 }

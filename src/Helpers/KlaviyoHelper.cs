@@ -17,7 +17,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         var list = new List<KlaviyoList>();
         var settings = await GetConfigurationAsync(storeId);
 
-        if (!IsValid(settings))
+        if (!IsPluginConfigurationValid(settings))
             return list;
 
         var error = new StringBuilder();
@@ -29,7 +29,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         {
             pages++;
 
-            var response = await _httpClient.GetAsync(url, settings);
+            var response = await _klaviyoHttpClient.GetAsync(url, settings);
             error.AppendLine($"/api/lists: {response}");
 
             url = null;
@@ -47,9 +47,9 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
                 var nextUrl = (string)rootNode[Constant.Links]?[Constant.Next];
                 if (!string.IsNullOrWhiteSpace(nextUrl) &&
-                    nextUrl.StartsWith(Constant.KlaviyoApiUrl, StringComparison.InvariantCultureIgnoreCase))
+                    nextUrl.StartsWith(KlaviyoConnectorDefaults.UrlTrack, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    url = nextUrl[Constant.KlaviyoApiUrl.Length..];
+                    url = nextUrl[KlaviyoConnectorDefaults.UrlTrack.Length..];
                 }
             }
             catch (Exception ex)
@@ -58,7 +58,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             }
         }
 
-        if (_debug)
+        if (showDebugInfo)
             await LogMessageAsync(error.ToString());
 
         return list;
@@ -72,8 +72,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
     private async Task LogMessageAsync(string message)
     {
-        if (_debug)
-            await _klaviyoLogger.LogMessageAsync(message);
+        if (showDebugInfo)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     public async Task LogResult(KlaviyoBulkUploadResult uploadResult, string foundLabel, string skippedLabel)
@@ -109,10 +109,10 @@ public partial class KlaviyoHelper : IKlaviyoHelper
     {
         var settings = await GetConfigurationAsync(shoppingCartItem.StoreId);
         
-        if (!IsValid(settings))
+        if (!IsPluginConfigurationValid(settings))
             return;
 
-        var addedToCart = await PrepareAddToCartAsync(shoppingCartItem, addToCart);
+        var addedToCart = await GetCartDataForKlaviyo(shoppingCartItem, addToCart);
 
         if (addedToCart == null)
             return;
@@ -124,11 +124,11 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             NullValueHandling = NullValueHandling.Ignore
         });
         
-        var response = await _httpClient.PostAsync(Constant.KlaviyoLogAddToCartUrl, settings, json);
+        var response = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, json);
 
-        if (_debug)
+        if (showDebugInfo)
         {
-            error.AppendLine($"{Constant.KlaviyoLogAddToCartUrl}: {response}");
+            error.AppendLine($"{KlaviyoConnectorDefaults.Events}: {response}");
             await LogMessageAsync(error.ToString());
         }
     }

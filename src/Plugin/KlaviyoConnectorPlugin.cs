@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
             var settingService = EngineContext.Current.Resolve<Nop.Services.Configuration.ISettingService>();
 
             //locales
-            await InstallLocaleResources.UnInstallAsync($"{PluginLog.SystemName}.");
+            await InstallLocaleResources.UnInstallAsync($"{typeof(KlaviyoConnectorPlugin).Namespace}.");
 
             //settings
             await settingService.DeleteSettingAsync<KlaviyoConnectorSettings>();

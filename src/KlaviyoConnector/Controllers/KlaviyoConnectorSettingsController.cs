@@ -131,7 +131,7 @@ public class KlaviyoConnectorSettingsController : BaseAdminController
     }
 
     private string GetViewPath(string viewName)
-        => PluginLog.Folder + "/" + viewName;
+        => "~/" + PluginLog.Folder + "Views/" + viewName + ".cshtml";
 
     private async Task WriteLogMessageAsync(string message)
     {
@@ -144,20 +144,6 @@ public class KlaviyoConnectorSettingsController : BaseAdminController
         string messageForm = await _licenseService.GetMessageAboutLicenceAsync();
         if (!string.IsNullOrEmpty(messageForm))
             ErrorNotification(messageForm);
-    }
-
-    private async Task<string> GetStoreLowerUrlAsync()
-    {
-        Store store = await EngineContext.Current.Resolve<IStoreContext>().GetCurrentStoreAsync();
-        string url = store.Url;
-        if (string.IsNullOrWhiteSpace(url))
-            return "";
-        url = url.ToLower().Trim();
-        if (store.SslEnabled && !url.StartsWith("https://"))
-        {
-            url = url.Replace("http://", "https://");
-        }
-        return url;
     }
 
     #endregion

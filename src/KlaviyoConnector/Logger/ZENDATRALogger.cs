@@ -58,6 +58,13 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Logger
         #endregion
 
         #region Public Functions
+
+        /// <summary>Gets the logger for scripting debug messages, which go to the log file.</summary>
+        public ZENDATRALogger ScriptingDebugLogger => this;
+
+        /// <summary>Writes a debug message to the log file.</summary>
+        public void Debug(string message) => LogMessageAsync(message).Wait();
+
         /// <summary>Writes a message to the log file.</summary>
         /// <remarks>The log message is prefixed with the current date time.
         /// The log file should be automatically maintained. Once it exceeds a certain size (See

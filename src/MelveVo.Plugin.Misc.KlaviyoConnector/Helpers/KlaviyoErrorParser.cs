@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
         /// were submitted, so a failing item can be referenced by its e-mail address rather than by
         /// an array index.
         /// </summary>
-        public static string Describe(string result, IList<KlaviyoSubscriptionProfileData> batch)
+        public static string Describe(string result, IList<KlaviyoSubscriptionProfileData> batch = null)
         {
             var payload = (result ?? string.Empty).Trim();
             if (IsError(payload))

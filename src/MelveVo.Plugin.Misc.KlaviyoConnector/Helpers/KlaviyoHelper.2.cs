@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Misc.KlaviyoConnector.Extentions;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -18,12 +19,13 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
     public virtual async Task<string> GetCheckoutStartedScriptAsync()
     {
-        var customer = await u.GetCurrentCustomerAsync();
-        var store = await t.GetCurrentStoreAsync();
-        var cart = await q.GetShoppingCartAsync(
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
+        var productKey = (await GetConfigurationAsync(store.Id)).ProductKey;
+        var cart = await _shoppingCartService.GetShoppingCartAsync(
             customer,
             ShoppingCartType.ShoppingCart, store.Id);
-        var storeLocation = v.GetStoreLocation();
+        var storeLocation = _webHelper.GetStoreLocation();
 
         var orderTotal = 0m;
         var items = new List<string>();
@@ -34,36 +36,36 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         foreach (var sci in cart)
         {
-            var product = await ot.GetProductByIdAsync(sci.ProductId);
+            var product = await _productService.GetProductByIdAsync(sci.ProductId);
             if (product != null && !product.CallForPrice)
             {
-                var category = (await k.GetCategoryByIdAsync((await k
+                var category = (await _categoryService.GetCategoryByIdAsync((await _categoryService
                     .GetProductCategoriesByProductIdAsync(product.Id)).FirstOrDefault()?.CategoryId ?? 0))?.Name;
-                var productUrl = GetUrlHelper().RouteUrl(nameof(Product), new { SeName = await o.GetSeNameAsync(product) },
+                var productUrl = GetUrlHelper().RouteUrl(nameof(Product), new { SeName = await _urlRecordService.GetSeNameAsync(product) },
                         GetHttpProtocol());
-                var picture = (await n.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
+                var picture = (await _pictureService.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
                 if (picture != null)
-                    imageUrl = (await n.GetPictureUrlAsync(picture, targetSize: 0, showDefaultPicture: true, storeLocation)).Url;
+                    imageUrl = (await _pictureService.GetPictureUrlAsync(picture, targetSize: 0, showDefaultPicture: true, storeLocation)).Url;
                 else
                 {
-                    var url = await n.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
+                    var url = await _pictureService.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
                     imageUrl = url;
                 }
 
-                var shoppingCartUnitPriceWithDiscount = (await oi
-                        .GetProductPriceAsync(product, (await q
+                var shoppingCartUnitPriceWithDiscount = (await _taxService
+                        .GetProductPriceAsync(product, (await _shoppingCartService
                             .GetUnitPriceAsync(sci, true))
                             .unitPrice)).price;
 
-                var sliSubTotal = (await q.GetSubTotalAsync(sci, true)).subTotal;
+                var sliSubTotal = (await _shoppingCartService.GetSubTotalAsync(sci, true)).subTotal;
 
-                var subTotal = (await oi
+                var subTotal = (await _taxService
                     .GetProductPriceAsync(product,
                         sliSubTotal)).price;
 
                 orderTotal += subTotal;
 
-                items.Add("{\"ProductID\":" + product.Id.ToString()
+                items.Add("{\"ProductID\":" + g(product.GetProductId(productKey))
                     + ",\"SKU\":"
                     + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku))
                     + ",\"ProductName\":"
@@ -75,16 +77,15 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                     + ",\"RowTotal\":"
                     + subTotal.ToString(CultureInfo.InvariantCulture)
                     + ",\"ProductURL\":"
-                    + productUrl
+                    + g(productUrl)
                     + ",\"ImageURL\":"
-                    + imageUrl
+                    + g(imageUrl)
                     + ",\"Categories\":"
                     + g(category) + "}");
 
-                itemNames.Add("\"" + g(product.Name)
-                    + "\"");
+                itemNames.Add(g(product.Name));
 
-                itemCategories.Add("\"" + g(category) + "\"");
+                itemCategories.Add(g(category));
             }
         }
 
@@ -97,12 +98,12 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         script = "var _learnq = _learnq || []; _learnq.push(['track', 'Checkout Started', " +
                "{" +
-               "\"$event_id\": " + cartId + ","
+               "\"$event_id\": " + g(cartId) + ","
                + "\"$value\":" + orderTotal.ToString(CultureInfo.InvariantCulture)
                + ",\"ItemNames\": ["
                + string.Join(",", itemNames) + "]"
                + ",\"CheckoutURL\":"
-               + GetUrlHelper().RouteUrl("ShoppingCart", new { }, GetHttpProtocol()) + ",\"Categories\":["
+               + g(GetUrlHelper().RouteUrl("ShoppingCart", new { }, GetHttpProtocol())) + ",\"Categories\":["
                + string.Join(",", itemCategories)
                + "],\"Items\":["
                + string.Join(",", items)
@@ -113,52 +114,52 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
     public virtual async Task<string> GetViewedProductScriptAsync(int productId)
     {
-        var customer = await u.GetCurrentCustomerAsync();
-        var store = await t.GetCurrentStoreAsync();
+        var customer = await _workContext.GetCurrentCustomerAsync();
+        var store = await _storeContext.GetCurrentStoreAsync();
 
-        var product = await ot.GetProductByIdAsync(productId);
+        var product = await _productService.GetProductByIdAsync(productId);
         if (product is null)
         {
             return "";
         }
 
-        var category = (await k.GetCategoryByIdAsync((await k.GetProductCategoriesByProductIdAsync(product.Id)).FirstOrDefault()?.CategoryId ?? 0))?.Name;
+        var category = (await _categoryService.GetCategoryByIdAsync((await _categoryService.GetProductCategoriesByProductIdAsync(product.Id)).FirstOrDefault()?.CategoryId ?? 0))?.Name;
 
-        var productUrl = await s.RouteGenericUrlAsync<Product>(new { SeName = await o.GetSeNameAsync(product) }, GetHttpProtocol());
+        var productUrl = await _nopUrlHelper.RouteGenericUrlAsync<Product>(new { SeName = await _urlRecordService.GetSeNameAsync(product) }, GetHttpProtocol());
 
-        var storeLocation = v.GetStoreLocation();
-        var picture = (await n.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
+        var storeLocation = _webHelper.GetStoreLocation();
+        var picture = (await _pictureService.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
         var imageUrl = "";
         if (picture != null)
-            imageUrl = (await n.GetPictureUrlAsync(picture, storeLocation: storeLocation)).Url;
+            imageUrl = (await _pictureService.GetPictureUrlAsync(picture, storeLocation: storeLocation)).Url;
         else
-            imageUrl = await n
+            imageUrl = await _pictureService
                 .GetDefaultPictureUrlAsync(storeLocation: storeLocation);
 
-        var (_, minPossiblePrice, _, _) = await oj.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, 1);
+        var (_, minPossiblePrice, _, _) = await _priceCalculationService.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, 1);
 
         if (product.HasTierPrices)
         {
-            var (_, lowestPrice, _, _) = await oj.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, int.MaxValue);
+            var (_, lowestPrice, _, _) = await _priceCalculationService.GetFinalPriceAsync(product, customer, store, decimal.Zero, true, int.MaxValue);
 
             minPossiblePrice = Math.Min(minPossiblePrice, lowestPrice);
         }
 
-        var (discountedPrice, _) = await oi.GetProductPriceAsync(product, minPossiblePrice);
+        var (discountedPrice, _) = await _taxService.GetProductPriceAsync(product, minPossiblePrice);
         var priceBefore = product.Price;
-        discountedPrice = await oj.RoundPriceAsync(discountedPrice);
+        discountedPrice = await _priceCalculationService.RoundPriceAsync(discountedPrice);
 
-        var manufacturer = (await l.GetManufacturerByIdAsync((await l.GetProductManufacturersByProductIdAsync(product.Id)).FirstOrDefault()?.ManufacturerId ?? 0))?.Name;
+        var manufacturer = (await _manufacturerService.GetManufacturerByIdAsync((await _manufacturerService.GetProductManufacturersByProductIdAsync(product.Id)).FirstOrDefault()?.ManufacturerId ?? 0))?.Name;
 
         var script = "var _learnq = _learnq || [];_learnq.push(['track', 'Viewed Product', " +
             "{" +
             "\"ProductName\": " + g(product.Name) + ","
-            + "\"ProductID\": " + product.Id.ToString() + ","
+            + "\"ProductID\": " + g(product.GetProductId((await GetConfigurationAsync(store.Id)).ProductKey)) + ","
             + "\"SKU\": "
             + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku)) + ","
             + "\"Categories\": " + g(category) + ","
-            + "\"ImageURL\": " + imageUrl + ","
-            + "\"URL\": " + productUrl + ","
+            + "\"ImageURL\": " + g(imageUrl) + ","
+            + "\"URL\": " + g(productUrl) + ","
             + "\"Brand\": " + g(manufacturer ?? "") + ","
             + "\"Price\": " + discountedPrice.ToString(CultureInfo.InvariantCulture)
             + ",\"CompareAtPrice\":" + priceBefore.ToString(CultureInfo.InvariantCulture)

@@ -2,8 +2,10 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using MelveVo.Plugin.Misc.KlaviyoConnector.API;
+using MelveVo.Plugin.Misc.KlaviyoConnector.Extentions;
 using MelveVo.Plugin.Misc.KlaviyoConnector.Models;
 using MelveVo.Plugin.Misc.KlaviyoConnector.Services;
+using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -35,15 +37,15 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             ? await _countryService.GetCountryByAddressAsync(address)
             : await _countryService.GetCountryByIdAsync(customer.CountryId);
 
-        var phone = GetPhoneNumberAsWholeNumber(!string.IsNullOrWhiteSpace(address?.PhoneNumber) ? address.PhoneNumber : customer.Phone,
+        var phone = NormalizePhone(!string.IsNullOrWhiteSpace(address?.PhoneNumber) ? address.PhoneNumber : customer.Phone,
             country);
 
         var email = !string.IsNullOrWhiteSpace(address?.Email) ? address.Email : customer.Email;
 
         if (string.IsNullOrWhiteSpace(email) && string.IsNullOrWhiteSpace(phone))
         {
-            if (_allowErrorLogging)
-                await LogInfoAsync($"ShoppingCartItem with id = {shoppingCartItem.Id} didn't have a phone number or email address available and Viewed Product and Added to Client events will not fire.");
+            if (showDebugInfo)
+                await LogMessageAsync($"ShoppingCartItem with id = {shoppingCartItem.Id} didn't have a phone number or email address available and Viewed Product and Added to Client events will not fire.");
             return null;
         }
 
@@ -52,6 +54,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         var product = await _productService.GetProductByIdAsync(shoppingCartItem.ProductId);
         if (product == null)
             return null;
+
+        var productId = product.GetProductId((await GetConfigurationAsync(shoppingCartItem.StoreId)).ProductKey);
 
         var imageUrl = "";
         var storeLocation = _webHelper.GetStoreLocation();
@@ -82,11 +86,11 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         var checkoutURL = GetUrlHelper().RouteUrl("ShoppingCart", null, _webHelper.GetCurrentRequestProtocol());
 
         var productPrice = await _shoppingCartService.GetUnitPriceAsync(shoppingCartItem, true);
-        var unitPrice = await _priceCalculationService.GetProductPriceAsync(product, productPrice.unitPrice);
+        var unitPrice = await _taxService.GetProductPriceAsync(product, productPrice.unitPrice);
 
         var unitPriceValue = unitPrice.Item1;
         var subTotals = await _shoppingCartService.GetSubTotalAsync(shoppingCartItem, true);
-        var subTotalPrice = await _priceCalculationService.GetProductPriceAsync(product, subTotals.subTotal);
+        var subTotalPrice = await _taxService.GetProductPriceAsync(product, subTotals.subTotal);
         var rowTotal = subTotalPrice.Item1;
 
         var klaviyoItem = new KlaviyoItem
@@ -95,7 +99,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             Categories = catagories,
             SKU = string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : product.Sku,
             ProductName = product.Name,
-            ProductID = product.Id.ToString(),
+            ProductID = productId,
             ImageURL = imageUrl,
             ProductURL = url,
             Quantity = shoppingCartItem.Quantity,
@@ -107,13 +111,13 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         {
             Data = new KlaviyoAddToCartData
             {
-                Type = "metric",
+                Type = "event",
                 Attributes = new KlaviyoAddToCartAttributes
                 {
                     Properties = new KlaviyoAddToCartProperties
                     {
                         AddedItemProductName = product.Name,
-                        AddedItemProductID = product.Id.ToString(),
+                        AddedItemProductID = productId,
                         AddedItemSKU = string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : product.Sku,
                         Categories = catagories,
                         AddedItemImageURL = imageUrl,

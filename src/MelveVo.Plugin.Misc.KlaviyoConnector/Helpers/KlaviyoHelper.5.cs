@@ -1,5 +1,6 @@
 using MelveVo.Plugin.Misc.KlaviyoConnector.API;
 using MelveVo.Plugin.Misc.KlaviyoConnector.Domain;
+using MelveVo.Plugin.Misc.KlaviyoConnector.Extentions;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
@@ -29,8 +30,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
             if (customer == null)
             {
-                if (_withLogs)
-                    await WriteLogAsync($"Klaviyo Connector - Order {order.Id} skipped due to missing customer.");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Klaviyo Connector - Order {order.Id} skipped due to missing customer.");
 
                 return (null, new List<KlaviyoOrderedProduct>());
             }
@@ -39,19 +40,19 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             if (billingAddress == null) billingAddress = await _addressService.GetAddressByIdAsync(order.ShippingAddressId ?? 0);
             if (billingAddress == null)
             {
-                if (_withLogs)
-                    await WriteLogAsync($"Klaviyo Connector - Order {order.Id} skipped due to missing address.");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Klaviyo Connector - Order {order.Id} skipped due to missing address.");
 
                 return (null, new List<KlaviyoOrderedProduct>());
             }
 
             var billingCountry = await _countryService.GetCountryByAddressAsync(billingAddress);
-            var phone = Normalize(billingAddress.PhoneNumber, billingCountry);
+            var phone = NormalizePhone(billingAddress.PhoneNumber, billingCountry);
             var email = billingAddress.Email;
             if (string.IsNullOrWhiteSpace(email) && string.IsNullOrWhiteSpace(phone))
             {
-                if (_withLogs)
-                    await WriteLogAsync($"Klaviyo Connector - Order {order.Id} skipped due to both email and phone are missing.");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Klaviyo Connector - Order {order.Id} skipped due to both email and phone are missing.");
 
                 return (null, new List<KlaviyoOrderedProduct>());
             }
@@ -160,7 +161,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     Categories = categories, 
                     SKU = string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : product.Sku,
                     ProductName = product.Name,
-                    ProductID = product.Id.ToString(),
+                    ProductID = product.GetProductId(pluginSettings.ProductKey),
                     ImageURL = imageUrl,
                     ProductURL = await _nopUrlHelper.RouteGenericUrlAsync<Product>(new { SeName = await _urlRecordService.GetSeNameAsync(product) }, GetHttpProtocol()),
                     Quantity = orderItem.Quantity,

@@ -262,6 +262,11 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         return str.FixIllegalJavaScriptChars();
     }
 
+    private static string g(string value)
+    {
+        return JsonConvert.ToString(value ?? "", '"', StringEscapeHandling.EscapeHtml);
+    }
+
     public virtual async Task<string> IdentifyScriptAsync()
     {
         var script = new StringBuilder();

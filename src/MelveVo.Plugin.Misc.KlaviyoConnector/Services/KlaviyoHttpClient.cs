@@ -28,7 +28,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
         {
             httpClient.Timeout = TimeSpan.FromSeconds(20);
             httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(MimeTypes.ApplicationJson));
-            httpClient.DefaultRequestHeaders.Add(HeaderNames.UserAgent, MelveVo.Plugin.Misc.KlaviyoConnector.Constants.UserAgent);
+            httpClient.DefaultRequestHeaders.Add(HeaderNames.UserAgent, MelveVo.Plugin.Misc.KlaviyoConnector.Constant.UserAgent);
             klaviyoHttpClient = httpClient;
             showDebugInfo = pluginSettings.showDebugInfo;
             this.zendatraLogger = zendatraLogger;
@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
         /// <returns>Request results as string</returns>
         public async Task<string> PostAsync(string method, KlaviyoConnectorSettings pluginSettings, string jsonRequest)
         {
-            var url = $"{Constants.KlaviyoApiUrl}{method}";
+            var url = $"{KlaviyoConnectorDefaults.UrlTrack}{method}";
             var response = "";
             StringBuilder debugStr = new StringBuilder();
 
@@ -134,7 +134,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
         /// <returns>Request results as string</returns>
         public async Task<string> GetAsync(string method, KlaviyoConnectorSettings pluginSettings)
         {
-            var url = $"{Constants.KlaviyoApiUrl}{method}";
+            var url = $"{KlaviyoConnectorDefaults.UrlTrack}{method}";
             var response = "";
             StringBuilder debugStr = new StringBuilder();
 

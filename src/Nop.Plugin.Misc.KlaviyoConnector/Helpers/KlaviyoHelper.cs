@@ -31,22 +31,22 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
         /// <param name="lastActivityToUtc">Optional end date for customer last activity (exclusive).</param>
         /// <param name="purchaseFilter">Purchase filter for subscribers.</param>
         /// <param name="targetListId">Optional explicit Klaviyo list ID for the export. If empty, the managed list from settings is used.</param>
-        public async Task<KlaviyoBulkUploadResult> ExportSubscribersAsync(DateTime? createdFromUtc, DateTime? createdToUtc, bool onlyActiveCustomers, DateTime? lastActivityFromUtc, DateTime? lastActivityToUtc, SubscriberPurchaseFilter purchaseFilter, string targetListId)
+        public async Task<KlaviyoBulkUploadResult> BulkUploadSubscriptionsAsync(DateTime? createdFromUtc, DateTime? createdToUtc, bool onlyActiveCustomers, DateTime? lastActivityFromUtc, DateTime? lastActivityToUtc, SubscriberPurchaseFilter purchaseFilter, string targetListId)
         {
             var result = new KlaviyoBulkUploadResult();
 
-            if (ShouldLog())
-                await LogAsync($"Starting newsletter subscriber export. CreatedFrom: {createdFromUtc}, CreatedTo: {createdToUtc}, OnlyActive: {onlyActiveCustomers}, ActivityFrom: {lastActivityFromUtc}, ActivityTo: {lastActivityToUtc}, Purchase: {purchaseFilter}, TargetList: {targetListId}");
+            if (showDebugInfo)
+                await LogMessageAsync($"Starting newsletter subscriber export. CreatedFrom: {createdFromUtc}, CreatedTo: {createdToUtc}, OnlyActive: {onlyActiveCustomers}, ActivityFrom: {lastActivityFromUtc}, ActivityTo: {lastActivityToUtc}, Purchase: {purchaseFilter}, TargetList: {targetListId}");
 
             var allSubscriptions = await _newsLetterSubscriptionService.GetAllNewsLetterSubscriptionsAsync(createdFromUtc: createdFromUtc,
                 createdToUtc: createdToUtc, isActive: true, pageIndex: 0, pageSize: int.MaxValue);
 
             if (!allSubscriptions.Any())
             {
-                if (ShouldLog())
-                    await LogAsync("No newsletter subscriptions found. Aborting export.");
+                if (showDebugInfo)
+                    await LogMessageAsync("No newsletter subscriptions found. Aborting export.");
                 result.Warnings.Add("No subscribers matched the selected filters.");
-                await LogUploadSummaryAsync(result, source: "", targetListId: "");
+                await LogResult(result, "Subscribers found:", "Invalid emails skipped:");
                 return result;
             }
 
@@ -80,34 +80,34 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     return true;
                 }).ToList();
 
-                if (ShouldLog())
-                    await LogAsync($"Subscribers remaining after filtering: {subscriptions.Count} of {allSubscriptions.Count} (customer filters).");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Subscribers remaining after filtering: {subscriptions.Count} of {allSubscriptions.Count} (customer filters).");
 
                 if (subscriptions.Count == 0)
                 {
                     result.Warnings.Add("No subscribers matched the customer filters.");
-                    await LogUploadSummaryAsync(result, source: "", targetListId: "");
+                    await LogResult(result, "Subscribers found:", "Invalid emails skipped:");
                     return result;
                 }
             }
 
             if (purchaseFilter != SubscriberPurchaseFilter.Any)
             {
-                var buyerEmails = await GetCompletedOrderEmailsAsync();
+                var buyerEmails = await GetActiveEmailAddresses();
 
                 subscriptions = subscriptions.Where(subscription =>
                 {
                     var isBuyer = buyerEmails.Contains(subscription.Email);
-                    return purchaseFilter == SubscriberPurchaseFilter.Buyers ? isBuyer : !isBuyer;
+                    return purchaseFilter == SubscriberPurchaseFilter.WithCompletedOrders ? isBuyer : !isBuyer;
                 }).ToList();
 
-                if (ShouldLog())
-                    await LogAsync($"Subscribers remaining after filtering: {subscriptions.Count}, purchase filter: {purchaseFilter}");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Subscribers remaining after filtering: {subscriptions.Count}, purchase filter: {purchaseFilter}");
 
                 if (subscriptions.Count == 0)
                 {
                     result.Warnings.Add("No subscribers matched the purchase filter.");
-                    await LogUploadSummaryAsync(result, source: "", targetListId: "");
+                    await LogResult(result, "Subscribers found:", "Invalid emails skipped:");
                     return result;
                 }
             }
@@ -119,12 +119,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             foreach (var groupedSubscription in groupedSubscriptions)
             {
                 var storeId = groupedSubscription.Key;
-                var storeSettings = await GetKlaviyoSettingsAsync(storeId);
+                var storeSettings = await GetConfigurationAsync(storeId);
 
-                if (!IsConfigured(storeSettings))
+                if (!IsPluginConfigurationValid(storeSettings))
                 {
-                    if(ShouldLog())
-                        await LogAsync($"Subscriber export, StoreId={storeId}: Klaviyo integration is disabled or not configured, skipping.");
+                    if(showDebugInfo)
+                        await LogMessageAsync($"Subscriber export, StoreId={storeId}: Klaviyo integration is disabled or not configured, skipping.");
                     var reason = !storeSettings.Enabled ? "Klaviyo integration is disabled" : "Klaviyo settings are incomplete";
                     result.Warnings.Add($"Store {storeId}: {groupedSubscription.Count()} subscriber(s) skipped, {reason}.");
                     continue;
@@ -136,8 +136,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
                 if (string.IsNullOrWhiteSpace(listId) || listId == "all")
                 {
-                    if(ShouldLog())
-                        await LogAsync($"Subscriber export, StoreId={storeId}: Klaviyo list ID is not configured, skipping.");
+                    if(showDebugInfo)
+                        await LogMessageAsync($"Subscriber export, StoreId={storeId}: Klaviyo list ID is not configured, skipping.");
                     result.Warnings.Add($"Store {storeId}: {groupedSubscription.Count()} subscriber(s) skipped, Klaviyo list ID is not configured. Select a list in the plugin settings or choose a target list.");
                     continue;
                 }
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 if (invalidEmails.Any())
                 {
                     result.InvalidEmails += invalidEmails.Count;
-                    result.Warnings.Add($"Store {storeId}: {invalidEmails.Count} invalid email(s) skipped. Examples: {BuildEmailSample(invalidEmails)}");
+                    result.Warnings.Add($"Store {storeId}: {invalidEmails.Count} invalid email(s) skipped. Examples: {BuildSkippedEmailValues(invalidEmails)}");
                 }
                 var emails = groupedSubscription.Where(s => CommonHelper.IsValidEmail(s.Email))
                     .Select(s => new KlaviyoSubscriptionProfileData
@@ -209,12 +209,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     {
                         NullValueHandling = NullValueHandling.Ignore
                     });
-                    if (ShouldLog())
-                        await LogAsync($"Subscriber export, StoreId={storeId}, List={listId}, Batch={selectedEmails.Count}");
+                    if (showDebugInfo)
+                        await LogMessageAsync($"Subscriber export, StoreId={storeId}, List={listId}, Batch={selectedEmails.Count}");
 
-                    var response = await _httpClientService.PostAsync("profile-subscription-bulk-create-jobs/", storeSettings, json);
-                    if (ShouldLog())
-                        await LogAsync($"Subscriber export, StoreId={storeId}, Response: {response}");
+                    var response = await _klaviyoHttpClient.PostAsync("profile-subscription-bulk-create-jobs/", storeSettings, json);
+                    if (showDebugInfo)
+                        await LogMessageAsync($"Subscriber export, StoreId={storeId}, Response: {response}");
 
                     if (!KlaviyoErrorParser.IsError(response))
                     {
@@ -229,10 +229,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 }
             }
 
-            if (ShouldLog())
-                await LogAsync($"Upload summary: uploaded={result.Uploaded}, failed={result.Failed}, invalid={result.InvalidEmails}");
+            if (showDebugInfo)
+                await LogMessageAsync($"Upload summary: uploaded={result.Uploaded}, failed={result.Failed}, invalid={result.InvalidEmails}");
 
-            await LogUploadSummaryAsync(result, source: "", targetListId: "");
+            await LogResult(result, "Subscribers found:", "Invalid emails skipped:");
 
             return result;
         }

@@ -97,7 +97,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
             if (licenceStatus == LicenseStatus.Expired || licenceStatus == LicenseStatus.TrialExpired)
             {
                 var msg=await _testDataPlugin.GetMessageAboutLicenceAsync();
-                return Content($"<script> console.log('{msg}');</script>");
+                return new HtmlContentViewComponentResult(new HtmlString($"<script> console.log('{msg}');</script>"));
             }
 
             var routeData = ViewContext.RouteData;
@@ -123,10 +123,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
             result.AppendLine(
               a.aes("", 62494).Replace(a.aes("", 61324), _settings.PublicApiKey)
             );
+            result.AppendLine(await _klaviyoHelper.IdentifyScriptAsync());
             result.AppendLine(a.aes("", 57847));
             result.AppendLine(a.aes("", 57844));
                   
-            result.AppendLine(await _klaviyoHelper.IdentifyScriptAsync());
 
             
 

@@ -45,8 +45,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             var activeEmails = new HashSet<string>(customerEmailsFilteredByOrderStatus, StringComparer.OrdinalIgnoreCase);
             activeEmails.UnionWith(billingEmailsFilteredByOrderStatus);
 
-            if (_useLogging)
-                await LogAsync($"Found {activeEmails.Count} active email addresses");
+            if (showDebugInfo)
+                await LogMessageAsync($"Found {activeEmails.Count} active email addresses");
             return activeEmails;
         }
     }

@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
             try
             {
-                string controllerKey = "ControllerName";
+                string controllerKey = "controller";
                 if (!((string)GetUrlHelper().ActionContext.RouteData.Values[controllerKey]).Contains("ShoppingCart", StringComparison.InvariantCultureIgnoreCase))
                     return;
             }
@@ -29,17 +29,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 return;
             }
 
-            if (ab)
-                await LogDebugAsync($"Cart item action for {shoppingCartItem.Id}");
+            if (showDebugInfo)
+                await LogMessageAsync($"Cart item action for {shoppingCartItem.Id}");
 
-            await ProcessCartEventAsync(shoppingCartItem, false);
-        }
-
-        public virtual async Task<IList<KlaviyoList>> GetListsAsync(int storeId)
-        {
-            KlaviyoConnectorSettings settings = await _settingService.LoadStoreSettingAsync<KlaviyoConnectorSettings>(storeId, clearCache: false);
-            IList<KlaviyoList> klaviyoLists = await _apiHelper.GetListDataAsync(settings);
-            return klaviyoLists;
+            await LogAddToCartAsync(shoppingCartItem, false);
         }
     }
 }

@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.KlaviyoConnector.Constants;
 using Nop.Services.Catalog;
 using Nop.Core.Domain.Catalog;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
@@ -45,10 +44,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
         {
             var uploadResult = new KlaviyoBulkUploadResult();
 
-            if (ab)
-                await LogAsync($"BulkUploadOrders started, createdFromUtc: {createdFromUtc}, createdToUtc: {createdToUtc}");
+            if (showDebugInfo)
+                await LogMessageAsync($"BulkUploadOrders started, createdFromUtc: {createdFromUtc}, createdToUtc: {createdToUtc}");
 
-            var orders = await ol.SearchOrdersAsync(
+            var orders = await _orderService.SearchOrdersAsync(
                 createdFromUtc: createdFromUtc,
                 createdToUtc: createdToUtc,
                 osIds: new List<int> { 30 },
@@ -57,26 +56,26 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
             if (orders.TotalCount > MaxOrdersPerBulkUpload)
             {
-                if (ab)
-                    await LogAsync($"Found {orders.TotalCount} orders, which exceeds the limit of {MaxOrdersPerBulkUpload}. Adjust date range filters and re-run.");
+                if (showDebugInfo)
+                    await LogMessageAsync($"Found {orders.TotalCount} orders, which exceeds the limit of {MaxOrdersPerBulkUpload}. Adjust date range filters and re-run.");
 
                 uploadResult.Found = orders.TotalCount;
                 uploadResult.Warnings.Add(
                     $"{orders.TotalCount} orders found, which exceeds the limit of {MaxOrdersPerBulkUpload}. " +
                     "Adjust date range filters and re-run.");
 
-                await FinalizeUploadResultAsync(uploadResult);
+                await LogResult(uploadResult, "Orders found:", "Orders without email or phone skipped:");
 
                 return uploadResult;
             }
 
             if (!orders.Any())
             {
-                if (ab)
-                    await LogAsync("No orders found for the provided date range.");
+                if (showDebugInfo)
+                    await LogMessageAsync("No orders found for the provided date range.");
 
                 uploadResult.Warnings.Add("No orders found for the provided date range.");
-                await FinalizeUploadResultAsync(uploadResult);
+                await LogResult(uploadResult, "Orders found:", "Orders without email or phone skipped:");
                 return uploadResult;
             }
 
@@ -86,11 +85,11 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             {
                 var storeId = storeOrders.Key;
 
-                var pluginSettings = await LoadPluginSettingsAsync(storeId);
-                if (!IsPluginConfigured(pluginSettings))
+                var pluginSettings = await GetConfigurationAsync(storeId);
+                if (!IsPluginConfigurationValid(pluginSettings))
                 {
-                    if (ab)
-                        await LogAsync($"Bulk upload for store {storeId} skipped. Plugin disabled or misconfigured.");
+                    if (showDebugInfo)
+                        await LogMessageAsync($"Bulk upload for store {storeId} skipped. Plugin disabled or misconfigured.");
 
                     var reason = !pluginSettings.Enabled ? "disabled" : "misconfigured (missing public/private key)";
 
@@ -102,11 +101,11 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
                 foreach (var order in storeOrders)
                 {
-                    var (placedOrder, orderedProducts) = await CreatePlacedOrderAsync(
+                    var (placedOrder, orderedProducts) = await GetKlaviyoOrdersAsync(
                         order: order,
-                        eventType: OrderUploadEventTypes.BulkUploaded,
-                        profileMergeReason: ProfileMergeReasons.BulkOrderUpload,
-                        pluginSettings: pluginSettings);
+                        pluginSettings: pluginSettings,
+                        nameEvent: KlaviyoConnectorDefaults.TriggerKlaviyoEvent,
+                        nameEvent2: KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
 
                     if (placedOrder == null)
                     {
@@ -121,10 +120,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     var eventJson = JsonConvert.SerializeObject(placedOrder, Formatting.Indented,
                         new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                    var result = await y.PostAsync(KlaviyoApiUrls.EventUrl, pluginSettings, eventJson);
+                    var result = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, pluginSettings, eventJson);
 
-                    if (ab)
-                        await LogAsync($"Bulk upload for store {storeId} order {order.Id} response: {result}");
+                    if (showDebugInfo)
+                        await LogMessageAsync($"Bulk upload for store {storeId} order {order.Id} response: {result}");
 
                     if (KlaviyoErrorParser.IsError(result))
                     {
@@ -143,7 +142,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                             var orderedProductJson = JsonConvert.SerializeObject(orderedProduct, Formatting.Indented,
                                 new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-                            result = await y.PostAsync(KlaviyoApiUrls.EventUrl, pluginSettings, orderedProductJson);
+                            result = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, pluginSettings, orderedProductJson);
 
                             if (KlaviyoErrorParser.IsError(result))
                             {
@@ -156,10 +155,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 }
             }
 
-            if (ab)
-                await LogAsync($"BulkUploadOrders summary: uploaded={uploadResult.Uploaded} failed={uploadResult.Failed} invalidEmails={uploadResult.InvalidEmails}");
+            if (showDebugInfo)
+                await LogMessageAsync($"BulkUploadOrders summary: uploaded={uploadResult.Uploaded} failed={uploadResult.Failed} invalidEmails={uploadResult.InvalidEmails}");
 
-            await FinalizeUploadResultAsync(uploadResult);
+            await LogResult(uploadResult, "Orders found:", "Orders without email or phone skipped:");
 
             return uploadResult;
         }
@@ -178,10 +177,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             if (shoppingCartItem.ShoppingCartType != ShoppingCartType.ShoppingCart)
                 return;
 
-            if (ab)
-                await LogAsync($"ProcessAddToCart called shoppingCartItemId={shoppingCartItem.Id}");
+            if (showDebugInfo)
+                await LogMessageAsync($"ProcessAddToCart called shoppingCartItemId={shoppingCartItem.Id}");
 
-            await LogAddedToCartAsync(shoppingCartItem, true);
+            await LogAddToCartAsync(shoppingCartItem, true);
         }
 
         #endregion
