@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
                 if (response.IsSuccessStatusCode)
                     return answer;
 
-                _errors.Add($"The licence server refused {method} (serial number {serialNumber}): {answer["error"]}");
+                _errors.Add($"The licence server refused {method}{(serialNumber == "" ? "" : $" (serial number {serialNumber})")}: {answer["error"]}");
             }
             catch (Exception ex)
             {
