@@ -7,10 +7,10 @@ using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.Stores;
 using Nop.Core.Events;
 using Nop.Data;
 using Nop.Services.Events;
+using Nop.Services.Orders;
 using Nop.Services.Seo;
 using Nop.Web.Areas.Admin.Models.Common;
 
@@ -47,15 +47,14 @@ public class ProductController(IRepository<Product> productRepository, IUrlRecor
     }
 }
 
-public class ShoppingCartController(IRepository<ShoppingCartItem> cartRepository, IRepository<Product> productRepository,
+public class ShoppingCartController(IRepository<ShoppingCartItem> cartRepository, IRepository<Product> productRepository, IShoppingCartService shoppingCartService,
     IWorkContext workContext, IStoreContext storeContext, IEventPublisher eventPublisher) : Controller
 {
     [HttpGet("cart", Name = "ShoppingCart")]
     public async Task<IActionResult> Cart()
     {
-        var customer = await workContext.GetCurrentCustomerAsync();
         var html = new StringBuilder("<h1>Shopping cart</h1>");
-        foreach (var item in cartRepository.Table.Where(item => item.CustomerId == customer.Id))
+        foreach (var item in await shoppingCartService.GetShoppingCartAsync(await workContext.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await storeContext.GetCurrentStoreAsync()).Id))
             html.Append($"<form method=\"post\" action=\"/cart/remove/{item.Id}\">{WebUtility.HtmlEncode((await productRepository.GetByIdAsync(item.ProductId)).Name)} " +
                 $"x {item.Quantity} <button>Remove</button></form>");
         return View("Store", html.Append("<p><a href=\"/checkout\">Checkout</a></p>").ToString());
@@ -90,7 +89,7 @@ public class ShoppingCartController(IRepository<ShoppingCartItem> cartRepository
 }
 
 public class CheckoutController(IRepository<ShoppingCartItem> cartRepository, IRepository<Product> productRepository, IRepository<Order> orderRepository,
-    IRepository<OrderItem> orderItemRepository, IWorkContext workContext, IStoreContext storeContext, IEventPublisher eventPublisher) : Controller
+    IRepository<OrderItem> orderItemRepository, IShoppingCartService shoppingCartService, IWorkContext workContext, IStoreContext storeContext, IEventPublisher eventPublisher) : Controller
 {
     public const decimal Shipping = 5m;
 
@@ -105,10 +104,11 @@ public class CheckoutController(IRepository<ShoppingCartItem> cartRepository, IR
     public async Task<IActionResult> Confirm(bool paid = false)
     {
         var customer = await workContext.GetCurrentCustomerAsync();
-        var cart = cartRepository.Table.Where(item => item.CustomerId == customer.Id).ToList();
+        var storeId = (await storeContext.GetCurrentStoreAsync()).Id;
+        var cart = await shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, storeId);
         var order = new Order
         {
-            StoreId = (await storeContext.GetCurrentStoreAsync()).Id,
+            StoreId = storeId,
             CustomerId = customer.Id,
             BillingAddressId = customer.BillingAddressId ?? 0,
             OrderStatus = OrderStatus.Pending,
@@ -144,11 +144,14 @@ public class CheckoutController(IRepository<ShoppingCartItem> cartRepository, IR
 
 public class NewsletterController(IRepository<NewsLetterSubscription> subscriptionRepository, IStoreContext storeContext, IEventPublisher eventPublisher) : Controller
 {
+    private NewsLetterSubscription GetSubscription(string email, int storeId) =>
+        subscriptionRepository.Table.FirstOrDefault(s => s.Email == email && s.StoreId == storeId);
+
     [HttpPost("newsletter/subscribe")]
     public async Task<IActionResult> Subscribe(string email)
     {
         var storeId = (await storeContext.GetCurrentStoreAsync()).Id;
-        var subscription = subscriptionRepository.Table.FirstOrDefault(s => s.Email == email && s.StoreId == storeId);
+        var subscription = GetSubscription(email, storeId);
         if (subscription == null)
             await subscriptionRepository.InsertAsync(subscription = new NewsLetterSubscription { Email = email, StoreId = storeId, CreatedOnUtc = DateTime.UtcNow });
         subscription.Active = true;
@@ -159,8 +162,7 @@ public class NewsletterController(IRepository<NewsLetterSubscription> subscripti
     [HttpPost("newsletter/unsubscribe")]
     public async Task<IActionResult> Unsubscribe(string email)
     {
-        var storeId = (await storeContext.GetCurrentStoreAsync()).Id;
-        var subscription = subscriptionRepository.Table.FirstOrDefault(s => s.Email == email && s.StoreId == storeId);
+        var subscription = GetSubscription(email, (await storeContext.GetCurrentStoreAsync()).Id);
         if (subscription == null)
             return NotFound();
         subscription.Active = false;

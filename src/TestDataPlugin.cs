@@ -38,6 +38,9 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
 
         #region Utilities
 
+        private async Task<string> GetSerialNumberAsync() =>
+            (await _settingService.LoadSettingAsync<KlaviyoConnectorSettings>()).SerialNumber ?? "";
+
         /// <summary>
         /// Asks the licence server; returns its answer, or null when it refuses or cannot be reached (the reason goes to the errors)
         /// </summary>
@@ -83,7 +86,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
             if (_licenseStatus.HasValue)
                 return _licenseStatus.Value;
 
-            var serialNumber = (await _settingService.LoadSettingAsync<KlaviyoConnectorSettings>()).SerialNumber ?? "";
+            var serialNumber = await GetSerialNumberAsync();
             if (!string.IsNullOrWhiteSpace(serialNumber) && await AskLicenseServerAsync("register", serialNumber) != null)
                 _licenseStatus = LicenseStatus.Registered;
             else
@@ -137,7 +140,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
         public async Task<bool> RenewTrialPeriodAsync()
         {
             _errors.Clear();
-            if (await AskLicenseServerAsync("trial/extend", (await _settingService.LoadSettingAsync<KlaviyoConnectorSettings>()).SerialNumber ?? "") == null)
+            if (await AskLicenseServerAsync("trial/extend", await GetSerialNumberAsync()) == null)
                 return false;
 
             _licenseStatus = null;

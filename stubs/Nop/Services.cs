@@ -382,18 +382,15 @@ namespace Nop.Services.Media
 {
     public interface IPictureService
     {
-        Task<IList<Picture>> GetPicturesByProductIdAsync(int productId, int recordsToReturn = 0);
+        Task<IList<Picture>> GetPicturesByProductIdAsync(int productId, int recordsToReturn);
         Task<(string Url, Picture Picture)> GetPictureUrlAsync(Picture picture, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null);
         Task<string> GetDefaultPictureUrlAsync(int targetSize = 0, string storeLocation = null);
     }
 
     public class PictureService(IRepository<Picture> pictureRepository) : IPictureService
     {
-        public Task<IList<Picture>> GetPicturesByProductIdAsync(int productId, int recordsToReturn = 0)
-        {
-            var pictures = pictureRepository.Table.Where(p => p.ProductId == productId);
-            return Task.FromResult<IList<Picture>>((recordsToReturn > 0 ? pictures.Take(recordsToReturn) : pictures).ToList());
-        }
+        public Task<IList<Picture>> GetPicturesByProductIdAsync(int productId, int recordsToReturn) =>
+            Task.FromResult<IList<Picture>>(pictureRepository.Table.Where(p => p.ProductId == productId).Take(recordsToReturn).ToList());
 
         public Task<(string Url, Picture Picture)> GetPictureUrlAsync(Picture picture, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null) =>
             Task.FromResult(($"{storeLocation}images/thumbs/{picture.Id:0000000}_{picture.SeoFilename}.jpeg", picture));
@@ -437,20 +434,18 @@ namespace Nop.Services.Messages
 
     public interface INewsLetterSubscriptionService
     {
-        Task<IPagedList<NewsLetterSubscription>> GetAllNewsLetterSubscriptionsAsync(string email = null, DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
-            int storeId = 0, bool? isActive = null, int pageIndex = 0, int pageSize = int.MaxValue);
+        Task<IPagedList<NewsLetterSubscription>> GetAllNewsLetterSubscriptionsAsync(DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
+            bool? isActive = null, int pageIndex = 0, int pageSize = int.MaxValue);
     }
 
     public class NewsLetterSubscriptionService(IRepository<NewsLetterSubscription> subscriptionRepository) : INewsLetterSubscriptionService
     {
-        public Task<IPagedList<NewsLetterSubscription>> GetAllNewsLetterSubscriptionsAsync(string email = null, DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
-            int storeId = 0, bool? isActive = null, int pageIndex = 0, int pageSize = int.MaxValue)
+        public Task<IPagedList<NewsLetterSubscription>> GetAllNewsLetterSubscriptionsAsync(DateTime? createdFromUtc = null, DateTime? createdToUtc = null,
+            bool? isActive = null, int pageIndex = 0, int pageSize = int.MaxValue)
         {
             var subscriptions = subscriptionRepository.Table.Where(s =>
-                (email == null || s.Email.Contains(email)) &&
                 (!createdFromUtc.HasValue || s.CreatedOnUtc >= createdFromUtc.Value) &&
                 (!createdToUtc.HasValue || s.CreatedOnUtc < createdToUtc.Value) &&
-                (storeId == 0 || s.StoreId == storeId) &&
                 (!isActive.HasValue || s.Active == isActive.Value));
             return Task.FromResult<IPagedList<NewsLetterSubscription>>(new PagedList<NewsLetterSubscription>(subscriptions.OrderBy(s => s.Email).ToList(), pageIndex, pageSize));
         }
@@ -482,27 +477,27 @@ namespace Nop.Services.Orders
 
     public interface IOrderReportService
     {
-        Task<decimal> ProfitReportAsync(int orderId = 0);
+        Task<decimal> ProfitReportAsync(int orderId);
     }
 
     public class OrderReportService(IRepository<OrderItem> orderItemRepository) : IOrderReportService
     {
-        public Task<decimal> ProfitReportAsync(int orderId = 0) =>
-            Task.FromResult(orderItemRepository.Table.Where(oi => orderId == 0 || oi.OrderId == orderId).Sum(oi => oi.PriceExclTax - oi.OriginalProductCost * oi.Quantity));
+        public Task<decimal> ProfitReportAsync(int orderId) =>
+            Task.FromResult(orderItemRepository.Table.Where(oi => oi.OrderId == orderId).Sum(oi => oi.PriceExclTax - oi.OriginalProductCost * oi.Quantity));
     }
 
     public interface IShoppingCartService
     {
-        Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0);
+        Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType shoppingCartType, int storeId);
         Task<(decimal unitPrice, decimal discountAmount)> GetUnitPriceAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts);
         Task<(decimal subTotal, decimal discountAmount)> GetSubTotalAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts);
     }
 
     public class ShoppingCartService(IRepository<ShoppingCartItem> cartRepository, IRepository<Product> productRepository) : IShoppingCartService
     {
-        public Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0) =>
+        public Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType shoppingCartType, int storeId) =>
             Task.FromResult<IList<ShoppingCartItem>>(cartRepository.Table.Where(sci => sci.CustomerId == customer.Id &&
-                (!shoppingCartType.HasValue || sci.ShoppingCartType == shoppingCartType) && (storeId == 0 || sci.StoreId == storeId)).ToList());
+                sci.ShoppingCartType == shoppingCartType && sci.StoreId == storeId).ToList());
 
         public async Task<(decimal unitPrice, decimal discountAmount)> GetUnitPriceAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts) =>
             ((await productRepository.GetByIdAsync(shoppingCartItem.ProductId))?.Price ?? 0, 0);

@@ -89,9 +89,7 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
     /// </summary>
     public class NopResourceDisplayNameAttribute(string resourceKey) : DisplayNameAttribute(resourceKey)
     {
-        public string ResourceKey { get; } = resourceKey;
-
-        public override string DisplayName => EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).Result;
+        public override string DisplayName => EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(DisplayNameValue).Result;
     }
 }
 
