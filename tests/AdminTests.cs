@@ -26,12 +26,24 @@ public class AdminTests
         await shop.InsertAsync(new Language { Name = "Deutsch", LanguageCulture = "de-DE" });
         var resources = shop.Service<IRepository<LocaleStringResource>>();
         var settingService = shop.Service<ISettingService>();
-        var resourceNames = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Plugins/PerfectCookie/Languages/Messages.en-US.nopres.xml"))
+        var languagesFolder = Path.Combine(AppContext.BaseDirectory, "Plugins/PerfectCookie/Languages");
+        var resourceNames = XDocument.Load(Path.Combine(languagesFolder, "Messages.en-US.nopres.xml"))
             .Descendants("LocaleResource").Select(resource => (string)resource.Attribute("Name")).ToList();
+        const string publicApiKey = "Admin.MelveVo.Plugin.Misc.KlaviyoConnector.Settings.PublicApiKey";
+        var germanFile = Path.Combine(languagesFolder, "Messages.de-DE.nopres.xml");
+        File.WriteAllText(germanFile, $"<Language><LocaleResource Name=\"{publicApiKey}\"><Value>API-Schlüssel</Value></LocaleResource></Language>");
 
-        await shop.PostAsync("/Admin/Plugin/Install");
+        try
+        {
+            await shop.PostAsync("/Admin/Plugin/Install");
+        }
+        finally
+        {
+            File.Delete(germanFile);
+        }
 
         Assert.Equal(resourceNames.Count * 2, resources.Table.Count(resource => resourceNames.Contains(resource.ResourceName)));
+        Assert.Equal(["Public API key", "API-Schlüssel"], resources.Table.Where(resource => resource.ResourceName == publicApiKey).OrderBy(resource => resource.LanguageId).Select(resource => resource.ResourceValue));
         var settings = await SettingsAsync(shop);
         Assert.True(await settingService.SettingExistsAsync(settings, s => s.RevenueAmount, 0));
         Assert.False(settings.Enabled);

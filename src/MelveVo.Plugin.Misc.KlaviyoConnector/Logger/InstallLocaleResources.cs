@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Logger
                     if (!fileName.StartsWith("Messages.", StringComparison.InvariantCultureIgnoreCase) || fileName.Length < 19)
                         continue;
 
-                    var lang = fileName.Substring(10, 5);
+                    var lang = fileName.Substring(9, 5);
                     var resourceName = "";
 
                     using var reader = new XmlTextReader(filePath);
