@@ -5,8 +5,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
         public static string UrlTrack => Environment.GetEnvironmentVariable("KLAVIYO_API_URL") ?? "https://a.klaviyo.com/api/";
         public const string KlaviyoScript = "<script async src=\"https://static.klaviyo.com/onsite/js/klaviyo.js?company_id=%PUBLIC_API_KEY%\"></script>";
         public const string Events = "events/";
-        public const string TriggerKlaviyoEvent = "Placed Order";
-        public const string OrderPlacedKlaviyoKpi = "Ordered Product";
+        public const string PlacedOrderMetric = "Placed Order";
+        public const string OrderedProductMetric = "Ordered Product";
 
         public static class UploadAllSubscriptions
         {

@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
         private readonly KlaviyoConnectorSettings _settings;
         private readonly ILogger _logger;
         private readonly TestDataPlugin _testDataPlugin;
-        private readonly ZENDATRALogger _zendaTraLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         private bool _showDebugInfo;
 
@@ -44,17 +44,17 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
             _logger = logger;
             _testDataPlugin = vsn;
             _showDebugInfo = _settings.showDebugInfo ;
-            _zendaTraLogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
-        private bool EitherParameterIsEqualToControllerOrAction(string parameter1, string parameter2)
+        private bool IsCurrentControllerAndAction(string controllerName, string actionName)
         {
-            return ((string.IsNullOrWhiteSpace(parameter1))
+            return ((string.IsNullOrWhiteSpace(controllerName))
                             || _controllerName
-                                .Equals(parameter1, StringComparison.InvariantCultureIgnoreCase)
+                                .Equals(controllerName, StringComparison.InvariantCultureIgnoreCase)
                           )
                           && _actionName
-                            .Equals(parameter2, StringComparison.InvariantCultureIgnoreCase);
+                            .Equals(actionName, StringComparison.InvariantCultureIgnoreCase);
          
         }
 
@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
             if (!_showDebugInfo)
                 return;
 
-            await _zendaTraLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
 
@@ -132,13 +132,13 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
 
             var storeLocation = string.Format(a.aes("", 58645), _webHelper.GetStoreLocation());
 
-            if (EitherParameterIsEqualToControllerOrAction(a.aes("", 58328), a.aes("", 62632))
-              || (_settings.TrackStartedCheckoutOnCartPage && EitherParameterIsEqualToControllerOrAction(a.aes("", 59193), a.aes("", 60882)))
-              || EitherParameterIsEqualToControllerOrAction(a.aes("", 58328), a.aes("", 63616))
-              || EitherParameterIsEqualToControllerOrAction(a.aes("", 58328), a.aes("", 59927))
-              || EitherParameterIsEqualToControllerOrAction( a.aes("", 60739),  a.aes("", 60739))
-              || EitherParameterIsEqualToControllerOrAction( a.aes("", 60739),  a.aes("", 62632))
-              || EitherParameterIsEqualToControllerOrAction( a.aes("", 61721),  a.aes("", 61721))              
+            if (IsCurrentControllerAndAction(a.aes("", 58328), a.aes("", 62632))
+              || (_settings.TrackStartedCheckoutOnCartPage && IsCurrentControllerAndAction(a.aes("", 59193), a.aes("", 60882)))
+              || IsCurrentControllerAndAction(a.aes("", 58328), a.aes("", 63616))
+              || IsCurrentControllerAndAction(a.aes("", 58328), a.aes("", 59927))
+              || IsCurrentControllerAndAction( a.aes("", 60739),  a.aes("", 60739))
+              || IsCurrentControllerAndAction( a.aes("", 60739),  a.aes("", 62632))
+              || IsCurrentControllerAndAction( a.aes("", 61721),  a.aes("", 61721))              
               // Fallback just in case those checks fail above
               || _webHelper.GetThisPageUrl(false).StartsWith(storeLocation, StringComparison.InvariantCultureIgnoreCase))
             {
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Components
             }
             else if
             (
-                EitherParameterIsEqualToControllerOrAction(a.aes("", 58450), a.aes("", 57924))
+                IsCurrentControllerAndAction(a.aes("", 58450), a.aes("", 57924))
             )
             {
                 var productId = 0;

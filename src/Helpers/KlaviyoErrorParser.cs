@@ -52,10 +52,10 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 //structured JSON:API error - Klaviyo's native format
                 if (payload.StartsWith("{"))
                 {
-                    var success = JsonConvert.DeserializeObject<KlaviyoErrorResponse>(payload);
-                    if (success?.Errors != null && success.Errors.Count > 0)
+                    var errorResponse = JsonConvert.DeserializeObject<KlaviyoErrorResponse>(payload);
+                    if (errorResponse?.Errors != null && errorResponse.Errors.Count > 0)
                     {
-                        var descriptions = success.Errors.Select(error => BuildDescription(error, batch)).Where(description => !string.IsNullOrWhiteSpace(description)).ToList();
+                        var descriptions = errorResponse.Errors.Select(error => BuildDescription(error, batch)).Where(description => !string.IsNullOrWhiteSpace(description)).ToList();
 
                         if (descriptions.Count > 0)
                             return string.Join("; ", descriptions);

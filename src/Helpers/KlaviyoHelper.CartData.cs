@@ -73,11 +73,11 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             await _manufacturerService.GetManufacturerByIdAsync(productManufacturers.FirstOrDefault()?.ManufacturerId ?? 0);
         var brand = manufacturer?.Name;
 
-        var manufacturers = await _categoryService.GetProductCategoriesByProductIdAsync(product.Id);
-        var category = await _categoryService.GetCategoryByIdAsync(manufacturers.FirstOrDefault()?.CategoryId ?? 0);
+        var productCategories = await _categoryService.GetProductCategoriesByProductIdAsync(product.Id);
+        var category = await _categoryService.GetCategoryByIdAsync(productCategories.FirstOrDefault()?.CategoryId ?? 0);
         var categoryName = category?.Name;
 
-        var catagories = !string.IsNullOrWhiteSpace(categoryName) ? new List<string>() { categoryName } : new List<string>();
+        var categories = !string.IsNullOrWhiteSpace(categoryName) ? new List<string>() { categoryName } : new List<string>();
 
         var urlHelper = GetUrlHelper();
         var url = urlHelper.RouteUrl("Product",
@@ -88,15 +88,15 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         var productPrice = await _shoppingCartService.GetUnitPriceAsync(shoppingCartItem, true);
         var unitPrice = await _taxService.GetProductPriceAsync(product, productPrice.unitPrice);
 
-        var unitPriceValue = unitPrice.Item1;
+        var unitPriceValue = unitPrice.price;
         var subTotals = await _shoppingCartService.GetSubTotalAsync(shoppingCartItem, true);
         var subTotalPrice = await _taxService.GetProductPriceAsync(product, subTotals.subTotal);
-        var rowTotal = subTotalPrice.Item1;
+        var rowTotal = subTotalPrice.price;
 
         var klaviyoItem = new KlaviyoItem
         {
             Brand = brand,
-            Categories = catagories,
+            Categories = categories,
             SKU = string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : product.Sku,
             ProductName = product.Name,
             ProductID = productId,
@@ -119,7 +119,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                         AddedItemProductName = product.Name,
                         AddedItemProductID = productId,
                         AddedItemSKU = string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : product.Sku,
-                        Categories = catagories,
+                        Categories = categories,
                         AddedItemImageURL = imageUrl,
                         AddedItemQuantity = shoppingCartItem.Quantity,
                         ItemNames = new List<string> { product.Name },

@@ -20,8 +20,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         if (!IsPluginConfigurationValid(settings))
             return list;
 
-        var error = new StringBuilder();
-        error.AppendLine($"Klaviyo get lists for store {storeId}");
+        var log = new StringBuilder();
+        log.AppendLine($"Klaviyo get lists for store {storeId}");
 
         var url = Constant.KlaviyoListsUrl;
         var pages = 0;
@@ -30,7 +30,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             pages++;
 
             var response = await _klaviyoHttpClient.GetAsync(url, settings);
-            error.AppendLine($"/api/lists: {response}");
+            log.AppendLine($"/api/lists: {response}");
 
             url = null;
             try
@@ -54,12 +54,12 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             }
             catch (Exception ex)
             {
-                error.AppendLine($"Error: {ex.Message}");
+                log.AppendLine($"Error: {ex.Message}");
             }
         }
 
         if (showDebugInfo)
-            await LogMessageAsync(error.ToString());
+            await LogMessageAsync(log.ToString());
 
         return list;
     }
@@ -78,7 +78,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
     public async Task LogResult(KlaviyoBulkUploadResult uploadResult, string foundLabel, string skippedLabel)
     {
-        var logType = $"{uploadResult.Uploaded} subscribers successfully updated. {uploadResult.Failed} subscribers not updated.";
+        var shortMessage = $"{uploadResult.Uploaded} subscribers successfully updated. {uploadResult.Failed} subscribers not updated.";
         var log = new StringBuilder();
         log.AppendLine($"{foundLabel} {uploadResult.Found}");
         log.AppendLine($"Uploaded: {uploadResult.Uploaded}");
@@ -93,12 +93,12 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             log.AppendLine($"Warning: {warning}");
         }
 
-        var messageType =
+        var logLevel =
             uploadResult.Errors.Any() ? LogLevel.Error :
             uploadResult.Warnings.Any() ? LogLevel.Warning :
             LogLevel.Information;
 
-        await _logger.InsertLogAsync(messageType, logType, log.ToString());
+        await _logger.InsertLogAsync(logLevel, shortMessage, log.ToString());
     }
 
     #endregion
@@ -117,7 +117,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         if (addedToCart == null)
             return;
         
-        var error = new StringBuilder();
+        var log = new StringBuilder();
         
         var json = JsonConvert.SerializeObject(addedToCart, Formatting.Indented, new JsonSerializerSettings
         {
@@ -128,8 +128,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         if (showDebugInfo)
         {
-            error.AppendLine($"{KlaviyoConnectorDefaults.Events}: {response}");
-            await LogMessageAsync(error.ToString());
+            log.AppendLine($"{KlaviyoConnectorDefaults.Events}: {response}");
+            await LogMessageAsync(log.ToString());
         }
     }
     #endregion

@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
     public partial class KlaviyoHelper : IKlaviyoHelper
     {
             
-        public async Task<(KlaviyoPlacedOrder placedOrder, List<KlaviyoOrderedProduct> orderedProducts)> GetKlaviyoOrdersAsync(Nop.Core.Domain.Orders.Order order, KlaviyoConnectorSettings pluginSettings, string nameEvent, string nameEvent2)
+        public async Task<(KlaviyoPlacedOrder placedOrder, List<KlaviyoOrderedProduct> orderedProducts)> GetKlaviyoOrdersAsync(Nop.Core.Domain.Orders.Order order, KlaviyoConnectorSettings pluginSettings, string orderMetric, string orderedProductMetric)
         {
             var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
 
@@ -91,7 +91,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                             Data = new KlaviyoEventMetricData
                             {
                                 Type = "metric",
-                                Attributes = new KlaviyoMerticAttributes { Name = nameEvent },
+                                Attributes = new KlaviyoMerticAttributes { Name = orderMetric },
                             }
                         },
                         Profile = new KlaviyoProfile
@@ -196,7 +196,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                                 Data = new KlaviyoEventMetricData
                                 {
                                     Type = "metric",
-                                    Attributes = new KlaviyoMerticAttributes { Name = nameEvent2 },
+                                    Attributes = new KlaviyoMerticAttributes { Name = orderedProductMetric },
                                 }
                             },
                             Profile = new KlaviyoProfile
@@ -233,8 +233,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
                 if (!string.IsNullOrWhiteSpace(product.Name) && !placedOrder.Data.Attributes.Properties.ItemNames.Contains(product.Name)) placedOrder.Data.Attributes.Properties.ItemNames.Add(product.Name);
 
-                foreach (var category_ in categories)
-                    if (!string.IsNullOrWhiteSpace(category_) && !placedOrder.Data.Attributes.Properties.Categories.Contains(category_)) placedOrder.Data.Attributes.Properties.Categories.Add(category_);
+                foreach (var itemCategory in categories)
+                    if (!string.IsNullOrWhiteSpace(itemCategory) && !placedOrder.Data.Attributes.Properties.Categories.Contains(itemCategory)) placedOrder.Data.Attributes.Properties.Categories.Add(itemCategory);
 
                 orderedProducts.Add(klaviyoOrderedProduct);
             }

@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 await LogMessageAsync($"Klaviyo Connector - OrderPlacedLogic() called for order ID: {order.Id}");
 
             //klaviyo recommends sending the KPI event "Placed Order" server-side for the most accurate reporting
-            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
+            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.PlacedOrderMetric, KlaviyoConnectorDefaults.OrderedProductMetric);
             if (placedOrder != null)
             {
                 var str = new StringBuilder();
@@ -68,12 +68,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 // send Ordered Products - create an ordered product event for every product contained in the order
                 foreach (var currentItem in orderedProductList)
                 {
-                    var currentAmount = JsonConvert.SerializeObject(currentItem, Formatting.Indented, new JsonSerializerSettings
+                    var orderedProductSerialized = JsonConvert.SerializeObject(currentItem, Formatting.Indented, new JsonSerializerSettings
                     {
                         NullValueHandling = NullValueHandling.Ignore
                     });
 
-                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
+                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, orderedProductSerialized);
                     if (showDebugInfo)
                         str.AppendLine($"{currentItem.Data.Attributes.Properties.ProductName}: Duration: " + postEventString);
                 }
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 await LogMessageAsync($"Klaviyo Connector - OrderPaidLogic() called for order ID: {order.Id}, OrderPaid = {orderPaid}");
 
             //klaviyo recommends sending the KPI event "Placed Order" server-side for the most accurate reporting
-            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.TriggerKlaviyoEvent, KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
+            var (placedOrder, orderedProductList) = await GetKlaviyoOrdersAsync(order, settings, KlaviyoConnectorDefaults.PlacedOrderMetric, KlaviyoConnectorDefaults.OrderedProductMetric);
             if (placedOrder != null)
             {
                 var str = new StringBuilder();
@@ -123,12 +123,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                 // send Ordered Products - create an ordered product event for every product contained in the order
                 foreach (var currentItem in orderedProductList)
                 {
-                    var currentAmount = JsonConvert.SerializeObject(currentItem, Formatting.Indented, new JsonSerializerSettings
+                    var orderedProductSerialized = JsonConvert.SerializeObject(currentItem, Formatting.Indented, new JsonSerializerSettings
                     {
                         NullValueHandling = NullValueHandling.Ignore
                     });
 
-                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, currentAmount);
+                    var postEventString = await _klaviyoHttpClient.PostAsync(KlaviyoConnectorDefaults.Events, settings, orderedProductSerialized);
                     if (showDebugInfo)
                         str.AppendLine($"{currentItem.Data.Attributes.Properties.ProductName}: Duration: " + postEventString);
                 }
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             if (showDebugInfo)
                 await LogMessageAsync($"Klaviyo Connector - ProcessCanceledOrderAsync() called for order ID: {order.Id}");
 
-            var (canceledOrder, _) = await GetKlaviyoOrdersAsync(order, settings, "Cancelled Order", KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
+            var (canceledOrder, _) = await GetKlaviyoOrdersAsync(order, settings, "Cancelled Order", KlaviyoConnectorDefaults.OrderedProductMetric);
             if (canceledOrder != null)
             {
                 // send "Cancelled Order"

@@ -104,8 +104,8 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     var (placedOrder, orderedProducts) = await GetKlaviyoOrdersAsync(
                         order: order,
                         pluginSettings: pluginSettings,
-                        nameEvent: KlaviyoConnectorDefaults.TriggerKlaviyoEvent,
-                        nameEvent2: KlaviyoConnectorDefaults.OrderPlacedKlaviyoKpi);
+                        orderMetric: KlaviyoConnectorDefaults.PlacedOrderMetric,
+                        orderedProductMetric: KlaviyoConnectorDefaults.OrderedProductMetric);
 
                     if (placedOrder == null)
                     {

@@ -65,11 +65,11 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
                 orderTotal += subTotal;
 
-                items.Add("{\"ProductID\":" + g(product.GetProductId(productKey))
+                items.Add("{\"ProductID\":" + ToJsonString(product.GetProductId(productKey))
                     + ",\"SKU\":"
-                    + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku))
+                    + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : ToJsonString(product.Sku))
                     + ",\"ProductName\":"
-                    + g(product.Name)
+                    + ToJsonString(product.Name)
                     + ",\"Quantity\":"
                     + sci.Quantity.ToString()
                     + ",\"ItemPrice\":"
@@ -77,15 +77,15 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                     + ",\"RowTotal\":"
                     + subTotal.ToString(CultureInfo.InvariantCulture)
                     + ",\"ProductURL\":"
-                    + g(productUrl)
+                    + ToJsonString(productUrl)
                     + ",\"ImageURL\":"
-                    + g(imageUrl)
+                    + ToJsonString(imageUrl)
                     + ",\"Categories\":"
-                    + g(category) + "}");
+                    + ToJsonString(category) + "}");
 
-                itemNames.Add(g(product.Name));
+                itemNames.Add(ToJsonString(product.Name));
 
-                itemCategories.Add(g(category));
+                itemCategories.Add(ToJsonString(category));
             }
         }
 
@@ -98,12 +98,12 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         script = "var _learnq = _learnq || []; _learnq.push(['track', 'Checkout Started', " +
                "{" +
-               "\"$event_id\": " + g(cartId) + ","
+               "\"$event_id\": " + ToJsonString(cartId) + ","
                + "\"$value\":" + orderTotal.ToString(CultureInfo.InvariantCulture)
                + ",\"ItemNames\": ["
                + string.Join(",", itemNames) + "]"
                + ",\"CheckoutURL\":"
-               + g(GetUrlHelper().RouteUrl("ShoppingCart", new { }, GetHttpProtocol())) + ",\"Categories\":["
+               + ToJsonString(GetUrlHelper().RouteUrl("ShoppingCart", new { }, GetHttpProtocol())) + ",\"Categories\":["
                + string.Join(",", itemCategories)
                + "],\"Items\":["
                + string.Join(",", items)
@@ -153,14 +153,14 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         var script = "var _learnq = _learnq || [];_learnq.push(['track', 'Viewed Product', " +
             "{" +
-            "\"ProductName\": " + g(product.Name) + ","
-            + "\"ProductID\": " + g(product.GetProductId((await GetConfigurationAsync(store.Id)).ProductKey)) + ","
+            "\"ProductName\": " + ToJsonString(product.Name) + ","
+            + "\"ProductID\": " + ToJsonString(product.GetProductId((await GetConfigurationAsync(store.Id)).ProductKey)) + ","
             + "\"SKU\": "
-            + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : g(product.Sku)) + ","
-            + "\"Categories\": " + g(category) + ","
-            + "\"ImageURL\": " + g(imageUrl) + ","
-            + "\"URL\": " + g(productUrl) + ","
-            + "\"Brand\": " + g(manufacturer ?? "") + ","
+            + (string.IsNullOrEmpty(product.Sku) ? product.Id.ToString() : ToJsonString(product.Sku)) + ","
+            + "\"Categories\": " + ToJsonString(category) + ","
+            + "\"ImageURL\": " + ToJsonString(imageUrl) + ","
+            + "\"URL\": " + ToJsonString(productUrl) + ","
+            + "\"Brand\": " + ToJsonString(manufacturer ?? "") + ","
             + "\"Price\": " + discountedPrice.ToString(CultureInfo.InvariantCulture)
             + ",\"CompareAtPrice\":" + priceBefore.ToString(CultureInfo.InvariantCulture)
             + "}]);";

@@ -21,8 +21,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             await LogMessageAsync(global::a.aes("", 61032) + subscription.Email);
         }
 
-        var result = await GetConfigurationAsync(subscription.StoreId);
-        if (!IsPluginConfigurationValid(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 59469))
+        var settings = await GetConfigurationAsync(subscription.StoreId);
+        if (!IsPluginConfigurationValid(settings) || string.IsNullOrWhiteSpace(settings.MapNewsSubscriptionListId) || settings.MapNewsSubscriptionListId == global::a.aes("", 59469))
         {
             return;
         }
@@ -68,7 +68,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                         Data = new KlaviyoSubscriptionRelationshipsData
                         {
                             Type = global::a.aes("", 58108),
-                            Id = result.MapNewsSubscriptionListId
+                            Id = settings.MapNewsSubscriptionListId
                         }
                     }
                 }
@@ -78,7 +78,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             NullValueHandling = NullValueHandling.Ignore
         });
 
-        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 59197), result, json);
+        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 59197), settings, json);
         if (!showDebugInfo)
         {
             return;
@@ -100,8 +100,8 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             await LogMessageAsync(global::a.aes("", 61384) + subscription.Email);
         }
 
-        var result = await GetConfigurationAsync(subscription.StoreId);
-        if (!IsPluginConfigurationValid(result) || string.IsNullOrWhiteSpace(result.MapNewsSubscriptionListId) || result.MapNewsSubscriptionListId == global::a.aes("", 63701))
+        var settings = await GetConfigurationAsync(subscription.StoreId);
+        if (!IsPluginConfigurationValid(settings) || string.IsNullOrWhiteSpace(settings.MapNewsSubscriptionListId) || settings.MapNewsSubscriptionListId == global::a.aes("", 63701))
         {
             return;
         }
@@ -147,7 +147,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                         Data = new KlaviyoSubscriptionRelationshipsData
                         {
                             Type = global::a.aes("", 60717),
-                            Id = result.MapNewsSubscriptionListId
+                            Id = settings.MapNewsSubscriptionListId
                         }
                     }
                 }
@@ -157,7 +157,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             NullValueHandling = NullValueHandling.Ignore
         });
 
-        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 60500), result, json);
+        var response = await _klaviyoHttpClient.PostAsync(global::a.aes("", 60500), settings, json);
         if (!showDebugInfo)
         {
             return;

@@ -254,7 +254,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         return Uri.UriSchemeHttps;
     }
 
-    private string StripHTML(string str)
+    private string EscapeQuotes(string str)
     {
         if (string.IsNullOrWhiteSpace(str))
             return str;
@@ -262,7 +262,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
         return str.FixIllegalJavaScriptChars();
     }
 
-    private static string g(string value)
+    private static string ToJsonString(string value)
     {
         return JsonConvert.ToString(value ?? "", '"', StringEscapeHandling.EscapeHtml);
     }
@@ -281,7 +281,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             {
                 script.AppendLine(
                     "<script type=\"text/javascript\">" +
-                          $"klaviyo.identify({{\"$email\":\"{StripHTML(username)}\",\"$first_name\": \"{StripHTML(address?.FirstName ?? customer.FirstName)}\", \"$last_name\": \"{StripHTML(address?.LastName ?? customer.LastName)}\" }});" +
+                          $"klaviyo.identify({{\"$email\":\"{EscapeQuotes(username)}\",\"$first_name\": \"{EscapeQuotes(address?.FirstName ?? customer.FirstName)}\", \"$last_name\": \"{EscapeQuotes(address?.LastName ?? customer.LastName)}\" }});" +
                     "</script>");
 
             }

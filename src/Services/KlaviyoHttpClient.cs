@@ -157,20 +157,20 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
 
             try
             {
-                var request = await klaviyoHttpClient.GetAsync(url);
-                response = await request.Content.ReadAsStringAsync();
+                var msg = await klaviyoHttpClient.GetAsync(url);
+                response = await msg.Content.ReadAsStringAsync();
                 debugStr.AppendLine($"Response:");
                 debugStr.AppendLine($"{response}");
 
-                if (request == null || !request.IsSuccessStatusCode)
+                if (msg == null || !msg.IsSuccessStatusCode)
                 {
-                    var customExceptionMessage = !String.IsNullOrWhiteSpace(response) ? response : $"Invalid HTTP status code ({(int)request.StatusCode}): {request.ReasonPhrase}";
+                    var customExceptionMessage = !String.IsNullOrWhiteSpace(response) ? response : $"Invalid HTTP status code ({(int)msg.StatusCode}): {msg.ReasonPhrase}";
                     var httpRequestException = customExceptionMessage;
                     if (showDebugInfo)
                     {
                         debugStr.AppendLine($"Error: {httpRequestException}");
                     }
-                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)request.StatusCode}", httpRequestException);
+                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)msg.StatusCode}", httpRequestException);
                     response = $"Error: {httpRequestException}";
                 }
                 else
