@@ -89,7 +89,7 @@ public class KlaviyoConnectorSettingsController : BaseAdminController
 
     private async Task DisplayUploadResultAsync(
         KlaviyoBulkUploadResult uploadResult,
-        string resourcePrefix = "Admin.MelveVo.Plugin.Misc.KlaviyoConnector.Settings.UploadAllSubscriptions.")
+        string resourcePrefix = KlaviyoConnectorDefaults.UploadAllSubscriptions.ResourcePrefix)
     {
         if (uploadResult.Found == 0)
             WarningNotification(await _localizationService.GetResourceAsync(resourcePrefix + KlaviyoConnectorDefaults.UploadAllSubscriptions.NoSubscribers));
@@ -350,9 +350,9 @@ public class KlaviyoConnectorSettingsController : BaseAdminController
             var createdToUtc = model.UploadOrdersCreatedTo.HasValue ? dateTimeHelper.ConvertToUtcTime(model.UploadOrdersCreatedTo.Value, timeZone).AddDays(1) : null as DateTime?;
 
             var uploadResult = await _klaviyoHelper.BulkUploadOrdersAsync(createdFromUtc, createdToUtc);
-            if (uploadResult.Found > 500)
+            if (uploadResult.Found > KlaviyoHelper.MaxOrdersPerBulkUpload)
             {
-                WarningNotification(string.Format(await _localizationService.GetResourceAsync(KlaviyoConnectorDefaults.UploadAllOrders.Could), 500, uploadResult.Found));
+                WarningNotification(string.Format(await _localizationService.GetResourceAsync(KlaviyoConnectorDefaults.UploadAllOrders.Could), KlaviyoHelper.MaxOrdersPerBulkUpload, uploadResult.Found));
             }
             else
             {

@@ -48,8 +48,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
             {
                 return;
             }
-            var status = order.OrderStatus;
-            if (status != OrderStatus.Cancelled)
+            if (order.OrderStatus != OrderStatus.Cancelled)
             {
                 return;
             }

@@ -59,8 +59,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
             var billingState = await _stateProvinceService.GetStateProvinceByAddressAsync(billingAddress);
             var value = order.OrderTotal;
-            var typedValue = pluginSettings.RevenueAmount;
-            switch (typedValue)
+            switch (pluginSettings.RevenueAmount)
             {
                 case RevenueAmount.OrderTotal:
                     value = order.OrderTotal;
@@ -69,7 +68,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
                     value = order.OrderSubtotalInclTax;
                     break;
                 case RevenueAmount.NetProfit:
-                    value = (await EngineContext.Current.Resolve<IOrderReportService>().ProfitReportAsync(orderId: order.Id)); 
+                    value = await EngineContext.Current.Resolve<IOrderReportService>().ProfitReportAsync(orderId: order.Id);
                     break;
                 default:
                     break;

@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
             var orders = await _orderService.SearchOrdersAsync(
                 createdFromUtc: createdFromUtc,
                 createdToUtc: createdToUtc,
-                osIds: new List<int> { 30 },
+                osIds: new List<int> { (int)OrderStatus.Complete },
                 pageIndex: 0,
                 pageSize: MaxOrdersPerBulkUpload);
 

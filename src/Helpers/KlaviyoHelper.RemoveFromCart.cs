@@ -20,8 +20,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Helpers
 
             try
             {
-                string controllerKey = "controller";
-                if (!((string)GetUrlHelper().ActionContext.RouteData.Values[controllerKey]).Contains("ShoppingCart", StringComparison.InvariantCultureIgnoreCase))
+                if (!((string)GetUrlHelper().ActionContext.RouteData.Values["controller"]).Contains("ShoppingCart", StringComparison.InvariantCultureIgnoreCase))
                     return;
             }
             catch

@@ -48,8 +48,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
                     imageUrl = (await _pictureService.GetPictureUrlAsync(picture, targetSize: 0, showDefaultPicture: true, storeLocation)).Url;
                 else
                 {
-                    var url = await _pictureService.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
-                    imageUrl = url;
+                    imageUrl = await _pictureService.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
                 }
 
                 var shoppingCartUnitPriceWithDiscount = (await _taxService

@@ -226,8 +226,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
         // Only attempt prefix logic for a 10-digit US number.
         if (phone.Length == 10 && country != null &&
-            (country.ThreeLetterIsoCode.Equals("usa", StringComparison.OrdinalIgnoreCase) ||
-             country.ThreeLetterIsoCode.Equals("USA", StringComparison.OrdinalIgnoreCase)))
+            country.ThreeLetterIsoCode.Equals("USA", StringComparison.OrdinalIgnoreCase))
         {
             phone = "1" + phone; // Insert '1' at the start (before area code)
         }
@@ -287,7 +286,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             }
         }
 
-        return await Task.FromResult(script.ToString());
+        return script.ToString();
     }
 
 

@@ -85,13 +85,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
                 if (msg == null || !msg.IsSuccessStatusCode)
                 {
                     var customExceptionMessage = !String.IsNullOrWhiteSpace(response) ? response : $"Invalid HTTP status code ({(int)msg.StatusCode}): {msg.ReasonPhrase}";
-                    var httpRequestException = customExceptionMessage;
                     if (showDebugInfo)
                     {
-                        debugStr.AppendLine($"Error: {httpRequestException}");
+                        debugStr.AppendLine($"Error: {customExceptionMessage}");
                     }
-                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)msg.StatusCode}", httpRequestException);
-                    response = $"Error: {httpRequestException}";
+                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)msg.StatusCode}", customExceptionMessage);
+                    response = $"Error: {customExceptionMessage}";
                 }
                 else
                 {
@@ -165,13 +164,12 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
                 if (msg == null || !msg.IsSuccessStatusCode)
                 {
                     var customExceptionMessage = !String.IsNullOrWhiteSpace(response) ? response : $"Invalid HTTP status code ({(int)msg.StatusCode}): {msg.ReasonPhrase}";
-                    var httpRequestException = customExceptionMessage;
                     if (showDebugInfo)
                     {
-                        debugStr.AppendLine($"Error: {httpRequestException}");
+                        debugStr.AppendLine($"Error: {customExceptionMessage}");
                     }
-                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)msg.StatusCode}", httpRequestException);
-                    response = $"Error: {httpRequestException}";
+                    await EngineContext.Current.Resolve<ILogger>().InsertLogAsync(LogLevel.Error, $"KLAVIYO URI ResponseStatus - {(int)msg.StatusCode}", customExceptionMessage);
+                    response = $"Error: {customExceptionMessage}";
                 }
                 else
                 {
