@@ -2,7 +2,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector
 {
     public static class KlaviyoConnectorDefaults
     {
-        public static string UrlTrack => Environment.GetEnvironmentVariable("KLAVIYO_API_URL") ?? "https://a.klaviyo.com/api/";
+        public static string ApiUrl => Environment.GetEnvironmentVariable("KLAVIYO_API_URL") ?? "https://a.klaviyo.com/api/";
         public const string KlaviyoScript = "<script async src=\"https://static.klaviyo.com/onsite/js/klaviyo.js?company_id=%PUBLIC_API_KEY%\"></script>";
         public const string Events = "events/";
         public const string PlacedOrderMetric = "Placed Order";

@@ -47,9 +47,9 @@ public partial class KlaviyoHelper : IKlaviyoHelper
 
                 var nextUrl = (string)rootNode[Constant.Links]?[Constant.Next];
                 if (!string.IsNullOrWhiteSpace(nextUrl) &&
-                    nextUrl.StartsWith(KlaviyoConnectorDefaults.UrlTrack, StringComparison.InvariantCultureIgnoreCase))
+                    nextUrl.StartsWith(KlaviyoConnectorDefaults.ApiUrl, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    url = nextUrl[KlaviyoConnectorDefaults.UrlTrack.Length..];
+                    url = nextUrl[KlaviyoConnectorDefaults.ApiUrl.Length..];
                 }
             }
             catch (Exception ex)

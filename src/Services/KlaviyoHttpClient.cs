@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
         /// <returns>Request results as string</returns>
         public async Task<string> PostAsync(string method, KlaviyoConnectorSettings pluginSettings, string jsonRequest)
         {
-            var url = $"{KlaviyoConnectorDefaults.UrlTrack}{method}";
+            var url = $"{KlaviyoConnectorDefaults.ApiUrl}{method}";
             var response = "";
             StringBuilder debugStr = new StringBuilder();
 
@@ -133,7 +133,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Services
         /// <returns>Request results as string</returns>
         public async Task<string> GetAsync(string method, KlaviyoConnectorSettings pluginSettings)
         {
-            var url = $"{KlaviyoConnectorDefaults.UrlTrack}{method}";
+            var url = $"{KlaviyoConnectorDefaults.ApiUrl}{method}";
             var response = "";
             StringBuilder debugStr = new StringBuilder();
 
