@@ -82,6 +82,8 @@ public class ShoppingCartController(IRepository<ShoppingCartItem> cartRepository
     public async Task<IActionResult> RemoveItem(int id)
     {
         var item = await cartRepository.GetByIdAsync(id);
+        if (item == null)
+            return Redirect("/cart");
         await cartRepository.DeleteAsync(item);
         await eventPublisher.PublishAsync(new EntityDeletedEvent<ShoppingCartItem>(item));
         return Redirect("/cart");
@@ -106,6 +108,8 @@ public class CheckoutController(IRepository<ShoppingCartItem> cartRepository, IR
         var customer = await workContext.GetCurrentCustomerAsync();
         var storeId = (await storeContext.GetCurrentStoreAsync()).Id;
         var cart = await shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, storeId);
+        if (!cart.Any())
+            return Redirect("/cart");
         var order = new Order
         {
             StoreId = storeId,

@@ -121,7 +121,7 @@ public class AdminTests
 
         var response = await shop.Client.GetAsync(Shop.SettingsUrl + "GetLogFile");
         var log = await response.Content.ReadAsStringAsync();
-        Assert.Equal("MelveVo.PerfectCookie.LOG", response.Content.Headers.ContentDisposition.FileName);
+        Assert.Equal("MelveVoPerfectCookie.LOG", response.Content.Headers.ContentDisposition.FileName);
         Assert.Contains($"Calling URL: {Environment.GetEnvironmentVariable("KLAVIYO_API_URL")}events/", log);
         Assert.Contains("\"name\": \"Added to Cart\"", log);
         Assert.Contains("Header Key: Authorization, Value: ***", log);

@@ -60,6 +60,7 @@ public class StorefrontTests
         await using var shop = await Shop.StartAsync();
 
         var orderId = await shop.PlaceOrderAsync(false, 1, 2);
+        await shop.PostAsync("/checkout/confirm");
 
         var events = (await shop.EventsAsync()).Where(e => e.Metric != "Added to Cart").ToList();
         Assert.Equal(["Placed Order", "Ordered Product", "Ordered Product"], events.Select(e => e.Metric));

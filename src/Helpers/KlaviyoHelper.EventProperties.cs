@@ -44,7 +44,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
     if (order == null)
         throw new ArgumentNullException(nameof(order));
 
-    var billingAddress = await _customerService.GetCustomerBillingAddressAsync(await _customerService.GetCustomerByIdAsync(order.CustomerId));
+    var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
     var billingCountry = await _countryService.GetCountryByAddressAsync(billingAddress);
     var billingCity = billingAddress?.City;
     var billingState = await _stateProvinceService.GetStateProvinceByAddressAsync(billingAddress);
@@ -153,6 +153,7 @@ public partial class KlaviyoHelper : IKlaviyoHelper
             if (product.IsDownload)
             {
                 items.Clear();
+                value = 0;
                 break;
             }
 

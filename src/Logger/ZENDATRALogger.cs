@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Nop.Core.Infrastructure;
@@ -44,7 +45,7 @@ namespace MelveVo.Plugin.Misc.KlaviyoConnector.Logger
         {
             if(mLogPath == null)
             {
-                string strPluginNameOnlyAlphanumeric = PluginLog.SystemName.Replace(@"[^0-9a-zA-Z]+", "");
+                string strPluginNameOnlyAlphanumeric = Regex.Replace(PluginLog.SystemName, @"[^0-9a-zA-Z]+", "");
                 if (strPluginNameOnlyAlphanumeric.Length == 0)
                     strPluginNameOnlyAlphanumeric = "PLUGINLOGGER";
 
